@@ -1,0 +1,9 @@
+namespace CalneVia.Infrastructure.Interfaces;
+
+public interface IServiceDiscoveryPublisher
+{
+    /// <summary>
+    /// Publishes to service discovery asynchronously.
+    /// </summary>
+    Task PublishAsync();
+}
