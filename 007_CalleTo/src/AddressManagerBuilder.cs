@@ -35,6 +35,11 @@ namespace CalleTo
         {
             local,
             registry,
+            // Other names of the same two sources: integration and File read the local file,
+            // AWSSecretManager the registry.
+            integration = local,
+            File = local,
+            AWSSecretManager = registry,
         }
         public static List<AddressModel> CurrentPublishedAddress { get; set; }
         public async Task CreateInstance(ServiceDiscoveryModelBuilder serviceDiscoveryModelBuilder)

@@ -1,4 +1,3 @@
-using Drarano.Core.Constants;
 using Drarano.Core.Logger;
 using CalneVia.Application.Models;
 using Drarano.Core.Interfaces;

@@ -59,7 +59,7 @@ public static class SwaggerExtensions
 
         app.UseSwaggerUI(c =>
         {
-            c.SwaggerEndpoint($"{appConfig.GetBasePath()}/swagger/v1/swagger.json", $"CalneVia");
+            c.SwaggerEndpoint($"{appConfig.GetBasePath().TrimEnd('/')}/swagger/v1/swagger.json", $"CalneVia");
             // This path is relative to the working directory and throws if the folder is absent.
             var jsonFiles = Directory.GetFiles("./config/solution/api-docs").Select(file => Path.GetFileNameWithoutExtension(file)).ToList();
 
@@ -71,7 +71,7 @@ public static class SwaggerExtensions
                 // but skipped.
                 if (File.Exists(dynamicFilePath))
                 {
-                    c.SwaggerEndpoint($"{appConfig.GetBasePath()}/swagger/{jsonFile}.json", $"{jsonFile} Api");
+                    c.SwaggerEndpoint($"{appConfig.GetBasePath().TrimEnd('/')}/swagger/{jsonFile}.json", $"{jsonFile} Api");
                 }
             }
         });

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Formatting;
 using CalleTo.Model;
-using AddressManager = CalleTo.DiscoveryManager.AddressManagerBuilder;
 using Logger = Drarano.Core.Logger.Logger;
 using global::CalleTo.Helper;
 
@@ -50,7 +49,7 @@ namespace CalleTo.DiscoveryManager
                     global::CalleTo.Helper.ServiceDiscoveryHelper.IpAddress = Drarano.Core.GlobalConfigStore.IP;
                 }
                 _log.Info("Updated one time local frequency from address frequency");
-                if (serviceDiscoveryModelBuilder.Mode == AddressManager.ConfigurationFrom.registry)
+                if (serviceDiscoveryModelBuilder.Mode == AddressManagerBuilder.ConfigurationFrom.registry)
                 {
                     if (serviceDiscoveryModelBuilder.ActionCallBack != null)
                     {
@@ -287,7 +286,7 @@ namespace CalleTo.DiscoveryManager
                         // interfere.
                         httpClient.DefaultRequestHeaders.Clear();
                         _log.Info("CallGetAllAddressApi inside DefaultRequestHeaders.Success");
-                        foreach (var item in AddressManager.GlobalHeaders)
+                        foreach (var item in AddressManagerBuilder.GlobalHeaders)
                         {
                             _log.Info("CallGetAllAddressApi inside CustomHeader");
                             httpClient.DefaultRequestHeaders.Add(item.Key, item.Value);

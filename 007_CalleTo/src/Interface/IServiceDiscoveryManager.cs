@@ -17,6 +17,6 @@ namespace CalleTo.Interface
         /// Registry location this client uses.
         /// </summary>
         string GetServiceRegistry();
-        (string registeryIp, string socket, string registerAddress) GetServiceDiscoveryInfo();
+        (string lIP, string lNatIP, string lServiceRegistry) GetServiceDiscoveryInfo();
     }
 }

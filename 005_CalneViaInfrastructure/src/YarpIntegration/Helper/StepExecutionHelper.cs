@@ -6,13 +6,10 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Web;
 using Microsoft.AspNetCore.Http;
-using CalneVia.Application.Constants;
 using CalneVia.Application.Interfaces;
 using CalneVia.Application.Models;
-using CalneVia.Infrastructure.Configuration;
 using CalneVia.Infrastructure.Utility;
 using Yarp.ReverseProxy.Forwarder;
-using static CalneVia.Application.Constants.HeaderConstants;
 
 namespace CalneVia.Infrastructure.YarpIntegration.Helper
 {

@@ -1,0 +1,42 @@
+using Microsoft.AspNetCore.Http;
+
+namespace CalneVia.Infrastructure.Utility;
+
+public static class HttpBodyUtils
+{
+    private const string RequestBodyItemKey = "CalneVia.RequestBody";
+
+    /// <summary>
+    /// Reads the request body as text and leaves the stream rewound and open. The text is kept for
+    /// the request, so steps running in parallel do not read the one stream at the same time.
+    /// </summary>
+    public static async Task<string> ReadRequestBodyAsync(HttpContext context)
+    {
+        if (context.Items.TryGetValue(RequestBodyItemKey, out var cached) && cached is string text)
+        {
+            return text;
+        }
+
+        context.Request.EnableBuffering();
+        text = await ReadAndRewindAsync(context.Request.Body);
+        context.Items[RequestBodyItemKey] = text;
+        return text;
+    }
+
+    /// <summary>
+    /// Reads the response body written so far and leaves the stream rewound and open.
+    /// </summary>
+    public static Task<string> ReadResponsetBodyAsync(HttpContext context)
+    {
+        return ReadAndRewindAsync(context.Response.Body);
+    }
+
+    private static async Task<string> ReadAndRewindAsync(Stream stream)
+    {
+        stream.Position = 0;
+        using var reader = new StreamReader(stream, leaveOpen: true);
+        var text = await reader.ReadToEndAsync();
+        stream.Position = 0;
+        return text;
+    }
+}
