@@ -413,6 +413,14 @@ namespace CalneVia.Infrastructure.YarpIntegration
 
                     // Prepare step context
                     var stepContext = await _forwardHelper.CreateStepContext(originalContext, transformedPath);
+                    // Form bodies are copied above; any other body is the (route-mapped) request
+                    // body, which every step receives unless its own mapping replaces it.
+                    if (stepContext.Request.ContentLength == null && !string.IsNullOrEmpty(context.OriginalRequestBody))
+                    {
+                        var bodyBytes = System.Text.Encoding.UTF8.GetBytes(context.OriginalRequestBody);
+                        stepContext.Request.Body = new MemoryStream(bodyBytes);
+                        stepContext.Request.ContentLength = bodyBytes.Length;
+                    }
 
                     // Prepare transformer with current service key and request body for body preprocessing in the transformer.
                     var transformer = new CustomHttpTransformer(

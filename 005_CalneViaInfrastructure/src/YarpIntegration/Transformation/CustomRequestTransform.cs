@@ -43,9 +43,9 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
             if (!string.IsNullOrWhiteSpace(transformed.Body) &&
                 contentType != null && contentType.StartsWith("application/json", StringComparison.OrdinalIgnoreCase))
             {
-                // Replacing Content drops the original content headers. The new body carries
+                // Replacing the body keeps the other content headers. The new body carries
                 // transformed.ContentType, not the original media type.
-                request.Content = new StringContent(transformed.Body, Encoding.UTF8, transformed.ContentType);
+                await ReplaceBody(request, stepContext, new StringContent(transformed.Body, Encoding.UTF8, transformed.ContentType));
                 _logger.Info($"Transformed JSON body applied with content type {transformed.ContentType}.");
             }
             else if (contentType != null &&
@@ -61,7 +61,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
                 }
 
                 var formContent = new FormUrlEncodedContent(formData);
-                request.Content = formContent;
+                await ReplaceBody(request, stepContext, formContent);
 
                 _logger.Info("Transformed form-urlencoded data applied.");
             }
@@ -94,7 +94,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
                     multipart.Add(streamContent, file.Name, file.FileName);
                 }
 
-                request.Content = multipart;
+                await ReplaceBody(request, stepContext, multipart);
                 _logger.Info("Transformed multipart/form-data applied (including files).");
             }
 
@@ -104,6 +104,18 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
                 // transformed fields.
                 _logger.Info($"Request body proxied as-is since content type is {contentType ?? "unknown"}.");
             }
+        }
+
+        /// <summary>
+        /// YARP does not let a transform replace the outgoing content, but reads the step request's
+        /// body only when it sends it: the new body goes there, with its length and type.
+        /// </summary>
+        private static async Task ReplaceBody(HttpRequestMessage request, HttpContext stepContext, HttpContent content)
+        {
+            var bytes = await content.ReadAsByteArrayAsync();
+            stepContext.Request.Body = new MemoryStream(bytes);
+            request.Content!.Headers.ContentLength = bytes.Length;
+            request.Content.Headers.ContentType = content.Headers.ContentType;
         }
     }
 }
