@@ -153,7 +153,7 @@ public class GatewayTests(StackFixture stack)
         Assert.Equal(first.ToJsonString(), second.ToJsonString());
         Assert.Equal(1, BackendCalls());
 
-        await Task.Delay(2500);
+        await Task.Delay(3500);
         await stack.SendAsync(stack.Gateway, HttpMethod.Get, path);
         Assert.Equal(2, BackendCalls());
     }

@@ -34,7 +34,7 @@ public static class TestServices
               { "CUSTOMERS": { "requestId": "after", "description": "After", "dependsOn": [ "missing" ], "minServiceVersion": 1, "forward": { "path": "/customers/x" } } } ] },
           { "request": { "path": "/api/cached/{id}", "methods": [ "GET" ] },
             "forward": [ { "ORDERS": { "requestId": "cachedorder", "minServiceVersion": 1, "forward": { "path": "/cached/$.pathParams.id" },
-                "cache": [ { "key": "seen", "valuePath": "$.responseBody.path", "expiresIn": "2" } ],
+                "cache": [ { "key": "seen", "valuePath": "$.responseBody.path", "expiresIn": "3" } ],
                 "mapping": { "response": "{\"seen\": $.cacheKeys.cachedorder.seen}" } } } ] },
           { "request": { "path": "/api/files/{**catch-all}", "methods": [ "GET", "POST" ] },
             "mapping": { "handler": "passthrough" },
