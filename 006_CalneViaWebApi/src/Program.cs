@@ -4,6 +4,7 @@ using CalneVia.Infrastructure;
 using CalneVia.Infrastructure.Extensions;
 using CalneVia.Infrastructure.Interfaces;
 using CalneVia.Infrastructure.Utility;
+using CalneVia.Infrastructure.YarpIntegration.Helper;
 using CalneVia.WebApi.Extensions;
 using Drarano.Core;
 using Drarano.Core.Utils;
@@ -41,6 +42,10 @@ app.MapControllers();
 app.MapYarpConfiguration();
 await app.UseServiceDiscoveryAsync();
 await app.Services.GetRequiredService<IServiceDiscoveryPublisher>().PublishAsync();
+
+// The JSONata stand-in (stubs/) takes about a second to start its engine: it does so now, not inside
+// the first request's path transformation, whose expressions have one second in all.
+JsonataTransformationHelper.TransformJson("{}", "$");
 
 var listener = new Uri(appConfiguration.GetListenerUrl());
 app.Urls.Add($"{listener.Scheme}://{listener.Host}:{listener.Port}");

@@ -32,6 +32,7 @@ public class GatewayTests(StackFixture stack)
         var process = stack.StartGatewayProcess(folder, StackFixture.FreePort(), new(), "", output);
 
         Assert.True(process.WaitForExit(60000));
+        process.WaitForExit();
         Assert.Equal(1, process.ExitCode);
         Assert.Contains("broken.v1.json", output.ToString());
     }

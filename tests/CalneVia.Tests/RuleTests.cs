@@ -16,6 +16,9 @@ namespace CalneVia.Tests;
 /// </summary>
 public class RuleTests
 {
+    // As the program does at its start: the JSONata stand-in starts its engine before the rules run.
+    static RuleTests() => JsonataTransformationHelper.TransformJson("{}", "$");
+
     private static Forward ForwardTo(string path, string? condition = null) => new() { requestId = "s", forward = new InnerForward { path = path, condition = condition } };
 
     [Fact]
