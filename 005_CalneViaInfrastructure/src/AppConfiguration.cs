@@ -32,7 +32,7 @@ public class AppConfiguration : IAppConfiguration
 
     public string GetInstanceId()
     {
-        return $"{"CalneVia"}-{BitConverter.ToString(GetMainIPv4()!.GetAddressBytes())}-{GetPort()}".ToUpper();
+        return $"{"CalneVia"}-{BitConverter.ToString((GetMainIPv4() ?? IPAddress.Loopback).GetAddressBytes())}-{GetPort()}".ToUpper();
     }
 
     /// <summary>

@@ -25,6 +25,8 @@ namespace CalleTo
     {
         private readonly CancellationToken token = source.Token;
         private readonly List<HttpClient> httpClients = new List<HttpClient>();
+        // One service provider for every registry-mode instance.
+        private static IHttpClientFactory httpClientFactory;
         private int _mode;
         public static Dictionary<string, string> GlobalHeaders = new Dictionary<string, string>();
         private static readonly CancellationTokenSource source = new CancellationTokenSource();
@@ -72,7 +74,7 @@ namespace CalleTo
                             ClientCertificateOptions = ClientCertificateOption.Manual
                         };
                     });
-                    var httpClientFactory = services.BuildServiceProvider().GetService<IHttpClientFactory>();
+                    httpClientFactory ??= services.BuildServiceProvider().GetService<IHttpClientFactory>();
                     _log.Info($"AddressFrequency :{serviceDiscoveryModelBuilder.AddressFrequency}");
                     ServiceDiscoveryManager serviceDiscoveryManager = new ServiceDiscoveryManager();
                     _log.Info("ServiceDiscoveryManager Object Created");
@@ -642,6 +644,11 @@ namespace CalleTo
 
                 _log.Info("ForceGetAddressListValueTask is from api");
                 var result = await CallServiceRegistryApi().ConfigureAwait(false);
+                // No registry answered: the cached addresses stay, and null tells the caller.
+                if (result == null)
+                {
+                    return null;
+                }
                 _log.Info("SetCurrentAddresseslist");
                 SyncAddressManagerSingleton.SetCurrentAddresseslist(result);
                 _log.Info($"GetAddressListCount {result.Count}");

@@ -88,6 +88,13 @@ public class GatewayTests(StackFixture stack)
         Assert.Equal("/customers/c-7?from=7", answer["Results"]!["customer"]!["Result"]!["path"]!.ToString());
         Assert.Equal(stack.CustomersPort, answer["Results"]!["customer"]!["Result"]!["port"]!.GetValue<int>());
         Assert.Equal("42", response.Headers.GetValues("X-Order-Total").Single());
+
+        // Two entries of one forward group are two steps, each sent once.
+        var id = Guid.NewGuid().ToString("N");
+        var pair = await JsonAsync(await stack.SendAsync(stack.Gateway, HttpMethod.Get, $"/api/pair/{id}"));
+        Assert.Equal("left is Success,right is Success", string.Join(",", pair["Message"]!.ToString().Split(',').Order()));
+        Assert.Equal(1, stack.Hits.Count(hit => hit.EndsWith($"/left/{id}")));
+        Assert.Equal(1, stack.Hits.Count(hit => hit.EndsWith($"/right/{id}")));
     }
 
     [Fact]

@@ -78,8 +78,22 @@ public class CalleToTests(StackFixture stack)
         Assert.Equal(["payments-1"], (await manager.GetAddressListFromAPI("PAYMENTS")).ServiceAddressDataModels.Select(a => a.UniqueKey));
         Assert.Contains("PAYMENTS", (await manager.ForceGetAddressListValueTask()).Keys);
 
+        // A forced refresh that reaches no registry keeps the addresses already held.
+        Environment.SetEnvironmentVariable("WELVETIX_REGISTRY_tests", $"http://127.0.0.1:{StackFixture.FreePort()}");
+        var unreachable = await new ServiceDiscoveryAddressManagerBuilder().SetFrequency(15000).SetConfigurationFrom(AddressManagerBuilder.ConfigurationFrom.registry).Build();
+        Assert.Null(await unreachable.ForceGetAddressListValueTask());
+        Assert.Contains("PAYMENTS", CalleTo.DiscoveryManager.SyncAddressManagerSingleton.GetCurrentAddresseslist().Keys);
+
         Assert.Equal(1, (await manager.RemoveAddress("PAYMENTS", "payments-1")).StatusCode);
         Assert.Empty((await manager.GetAddressListFromAPI("PAYMENTS")).ServiceAddressDataModels);
         Assert.Equal(0, (await manager.RemoveAddress("PAYMENTS", "payments-1")).StatusCode);
+    }
+
+    [Fact]
+    public async Task TheOlderAddressManagerRefusesBadSettingsAndReportsAFailedTemplateParse()
+    {
+        Assert.Throws<NotSupportedException>(() => new CalleTo.AddressManager.AddressManager(1000));
+        Assert.Throws<FileNotFoundException>(() => new CalleTo.AddressManager.AddressManager(15000, null, CalleTo.AddressManager.AddressManager.ConfigurationFrom.local, "relative.json"));
+        Assert.Equal(0, (await CalleTo.AddressManager.AddressManager.AddressTemplateParse(null!)).StatusCode);
     }
 }

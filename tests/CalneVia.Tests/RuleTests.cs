@@ -29,12 +29,13 @@ public class RuleTests
         context.Request.QueryString = new QueryString("?x=1");
         var catchAll = new Route { request = new Request { path = "/api/files/{**catch-all}" } };
         var plain = new Route { request = new Request { path = "/api/files/a/b" } };
-        const string requestContext = """{"body":{"id":42},"query":{"q":"1"}}""";
+        const string requestContext = """{"body":{"id":42,"ref":"a/../b?x=1"},"query":{"q":"1"}}""";
 
         Assert.Equal("/files/a/b?x=1", await ForwardPathTransformer.TransformForwradPath(context, new("S", ForwardTo("/files/{**catch-all}")), catchAll, "{}"));
         Assert.Equal("/users/42?q=1", await ForwardPathTransformer.TransformForwradPath(context,
             new("S", ForwardTo("/users/$.body.id?q=$.query.q&none=$.query.none&empty=&flag")), plain, requestContext));
         Assert.Equal("/a/b", await ForwardPathTransformer.TransformForwradPath(context, new("S", ForwardTo("/a//$.body.missing/b/")), plain, requestContext));
+        Assert.Equal("/users/a%2F..%2Fb%3Fx%3D1", await ForwardPathTransformer.TransformForwradPath(context, new("S", ForwardTo("/users/$.body.ref")), plain, requestContext));
     }
 
     [Fact]
@@ -52,28 +53,36 @@ public class RuleTests
                 new() { ["ORDERS"] = new Forward { requestId = "a", minServiceVersion = 1, forward = new InnerForward { path = "/a" } } },
                 new() { ["ORDERS"] = new Forward { requestId = "b", minServiceVersion = 3, forward = new InnerForward { path = "/b" } } },
                 new() { ["ORDERS"] = new Forward { requestId = "c", minServiceVersion = 1, serviceSubtype = "eu", forward = new InnerForward { path = "/c" } } },
-                new() { ["TENANTED"] = new Forward { requestId = "d", minServiceVersion = 1, forward = new InnerForward { path = "/d", condition = "ServiceName=$.query.tenant" } } }
+                new() { ["TENANTED"] = new Forward { requestId = "d", minServiceVersion = 1, forward = new InnerForward { path = "/d", condition = "ServiceName=$.query.tenant" } } },
+                new() { ["LEGACY"] = new Forward { requestId = "e", minServiceVersion = 2, forward = new InnerForward { path = "/e" } } }
             ]
         };
         var services = new ConcurrentDictionary<string, List<AddressModel>>
         {
             ["ORDERS"] = [Instance("o1", "http://h1/v1/api"), Instance("o2", "http://h2", "2.0.0"), Instance("o4", "http://h4/v4", subtype: "eu")],
-            ["TENANTED"] = [Instance("t1", "http://blue", "1.0", name: "blue"), Instance("t2", "http://green", "1.0", name: "green")]
+            ["TENANTED"] = [Instance("t1", "http://blue", "1.0", name: "blue"), Instance("t2", "http://green", "1.0", name: "green"),
+                            Instance("t3", "http://nameless", "1.0"), Instance("t4", "http://nameless", "1.0", name: "")],
+            ["LEGACY"] = [Instance("l1", "http://legacy")]
         };
         var provider = new CustomProxyConfigProvider(new Dictionary<string, ServiceModel> { ["svc.v1"] = new() { routes = [route] } });
 
-        var clusters = new YarpClusterConfigLoader(new Drarano.Core.Logger.Logger(), new ConfigurationBuilder().Build())
-            .GenerateClusterConfigs(services, provider)
-            .ToDictionary(c => c.ClusterId, c => c.Destinations!.Values.Single().Address);
+        var loader = new YarpClusterConfigLoader(new Drarano.Core.Logger.Logger(), new ConfigurationBuilder().Build());
+        var clusters = loader.GenerateClusterConfigs(services, provider).ToDictionary(c => c.ClusterId, c => c.Destinations!.Values.Single().Address);
 
         Assert.Equal("http://h4/v4", clusters["ORDERS_default_3"]);
         Assert.Equal("http://h2", clusters["ORDERS_default_1"]);
         Assert.Equal("http://h4/v4", clusters["ORDERS_eu_1"]);
         Assert.Equal("http://green", clusters["TENANTED_default_green_1"]);
+        Assert.Equal("http://nameless", clusters["TENANTED_default__1"]);
+        Assert.DoesNotContain("LEGACY_default_2", clusters.Keys);
         var mappings = YarpClusterConfigLoader.ClusterMappings;
         Assert.Equal("ORDERS_default_3", ProxyForwardHelper.ResolveClusterIdForVersion("ORDERS", 1, "default", mappings));
         Assert.Equal("TENANTED_default_blue_1", ProxyForwardHelper.ResolveClusterIdForVersion("TENANTED", 1, null!, mappings, null, "blue"));
         Assert.Throws<ArgumentException>(() => ProxyForwardHelper.ResolveClusterIdForVersion("ORDERS", 5, "default", mappings));
+
+        // A refresh that fails halfway leaves the mappings of the last one that worked.
+        Assert.ThrowsAny<Exception>(() => loader.GenerateClusterConfigs(new() { ["ORDERS"] = [new AddressModel { UniqueKey = "no-addresses" }] }, provider));
+        Assert.Equal("ORDERS_default_3", ProxyForwardHelper.ResolveClusterIdForVersion("ORDERS", 1, "default", YarpClusterConfigLoader.ClusterMappings));
     }
 
     [Fact]

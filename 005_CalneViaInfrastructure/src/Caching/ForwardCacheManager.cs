@@ -3,6 +3,7 @@ namespace CalneVia.Infrastructure.Caching;
 using Drarano.Core.Interfaces;
 using System.Collections.Generic;
 using System;
+using System.Text.RegularExpressions;
 using Drarano.Core.Logger;
 using CalneVia.Application.Interfaces;
 using CalneVia.Application.Models;
@@ -185,22 +186,25 @@ public static class ForwardCacheManager
 
             if (!string.IsNullOrWhiteSpace(responseMapping))
             {
-                // Every occurrence of the step's requestId is replaced with hashKey. Expressions
-                // naming the step then address this cache entry inside cacheKeys.
-                var replacedResponseMapping = responseMapping.Replace(forward.requestId, hashKey);
+                // Every occurrence of the step's requestId as a whole name is replaced with
+                // hashKey. Expressions naming the step then address this cache entry inside
+                // cacheKeys.
+                var replacedResponseMapping = Regex.Replace(responseMapping, $@"(?<!\w){Regex.Escape(forward.requestId)}(?!\w)", hashKey);
                 transformedResponse = JsonataTransformationHelper.TransformJsonOrThrow(
                     System.Text.Json.JsonSerializer.Serialize(contextData),
                     replacedResponseMapping);
             }
 
-            // Result is null when there is no response mapping or it yields nothing.
-            results[forward.requestId] = new StepResult
-            {
-                StatusCode = 200,
-                Result = string.IsNullOrWhiteSpace(transformedResponse)
-                    ? null
-                    : System.Text.Json.Nodes.JsonNode.Parse(transformedResponse)
-            };
+            // Result is null when there is no response mapping or it yields nothing. Steps run in
+            // parallel share results, so the write is locked.
+            lock (results)
+                results[forward.requestId] = new StepResult
+                {
+                    StatusCode = 200,
+                    Result = string.IsNullOrWhiteSpace(transformedResponse)
+                        ? null
+                        : System.Text.Json.Nodes.JsonNode.Parse(transformedResponse)
+                };
 
             return true;
         }

@@ -42,9 +42,9 @@ public static class YarpExtensions
             services.AddHttpClient();
 
 
-            // Builds a separate provider to read the initial config, so this provider instance is
-            // not the one the application later resolves.
-            var provider = services.BuildServiceProvider().GetRequiredService<IYarpConfigProvider>();
+            // A config provider of its own reads the initial config, with no second service
+            // provider; the application later resolves another instance.
+            var provider = new CustomProxyConfigProvider(serviceModels);
 
             // The proxy starts from this snapshot of routes and clusters; later changes come
             // through the reloader.

@@ -135,9 +135,9 @@ namespace CalneVia.Infrastructure.YarpIntegration
                 // Kick off parallel and sequential aggregation requests.
                 foreach (var forward in routeConfig!.forward)
                 {
-                    // Every node built from one group receives that whole group as Forwards, not
-                    // only its own entry, and all nodes share the same results and
-                    // requestIdToHashKey dictionaries.
+                    // Every node built from one group receives only its own entry as Forwards, and
+                    // all nodes share the same results and requestIdToHashKey dictionaries, which
+                    // are locked where steps running in parallel read or write them.
                     foreach (var forwardConfig in forward.Select(entry => entry.Value))
                     {
                         nodes.Add(new PipelineStepNode
@@ -151,7 +151,7 @@ namespace CalneVia.Infrastructure.YarpIntegration
                                     OriginalContext = context,
                                     OriginalRequestBody = requestBody,
                                     ServiceKey = key,
-                                    Forwards = forward,
+                                    Forwards = forward.Where(entry => entry.Value == forwardConfig).ToDictionary(entry => entry.Key, entry => entry.Value),
                                     Results = results,
                                     ProxyConfig = proxyConfig,
                                     RouteConfig = routeConfig,
@@ -236,13 +236,13 @@ namespace CalneVia.Infrastructure.YarpIntegration
 
             // The transformed path may carry a query. For example "/v2/items?id=5" sets Path
             // "/v2/items" and QueryString "?id=5". Without a '?', the inbound query string is
-            // kept. The part before '?' must start with '/' or the PathString conversion throws
-            // ArgumentException.
+            // kept. The part before '?' is escaped as in a URI, and must start with '/' or the
+            // PathString conversion throws ArgumentException.
             if (!string.IsNullOrEmpty(transformedPath))
             {
                 // Be careful... YARP updates query string after path transforming when default request transformers run.
                 var parts = transformedPath.Split('?', 2);
-                originalContext.Request.Path = parts[0];
+                originalContext.Request.Path = PathString.FromUriComponent(parts[0]);
 
                 if (parts.Length > 1)
                 {
@@ -348,11 +348,13 @@ namespace CalneVia.Infrastructure.YarpIntegration
                     // The cache snapshot is re-read for every forward so that entries stored by
                     // earlier steps are visible to later ones.
                     var cachedItemKeyValues = _cacheService.GetAllKeyValuePairs();
-                    var processedDependingRequests = StepExecutionHelper.PrepareDepencies(
-                        forwardConfig,
-                        results,
-                        cachedItemKeyValues,
-                        requestIdToHashKey);
+                    string processedDependingRequests;
+                    lock (results) lock (requestIdToHashKey)
+                        processedDependingRequests = StepExecutionHelper.PrepareDepencies(
+                            forwardConfig,
+                            results,
+                            cachedItemKeyValues,
+                            requestIdToHashKey);
                     
                     // Actual request followed by context
                     var requestTransformContext = await HttpTransformationContextBuilder.GetRequestDetailJsonString(
@@ -364,9 +366,12 @@ namespace CalneVia.Infrastructure.YarpIntegration
 
 
                     // Verify if condition in mapping.request must run
-                    if (!StepExecutionHelper.ShouldExecuteStep(forwardConfig,
+                    bool shouldExecute;
+                    lock (results)
+                        shouldExecute = StepExecutionHelper.ShouldExecuteStep(forwardConfig,
                             requestTransformContext,
-                            results)) continue;
+                            results);
+                    if (!shouldExecute) continue;
 
                     // Transform path if defined in route mapping config
                     string transformedPath = await ForwardPathTransformer.TransformForwradPath(originalContext, forward, routeConfig, requestTransformContext);
@@ -383,7 +388,8 @@ namespace CalneVia.Infrastructure.YarpIntegration
                     {
                         _logger.Info($"Step '{forwardConfig.requestId}' served from cache.");
                         // Track mapping for this request ID to its hash key for future dependency substitution
-                        requestIdToHashKey[forwardConfig.requestId] = transformedRequestData.HashKey;
+                        lock (requestIdToHashKey)
+                            requestIdToHashKey[forwardConfig.requestId] = transformedRequestData.HashKey;
                         // On a cache hit no destination is picked and ConcurrentRequestCount is
                         // not touched.
                         continue;
@@ -455,7 +461,8 @@ namespace CalneVia.Infrastructure.YarpIntegration
                         };
                         // The result is keyed by requestId, so a repeated requestId overwrites the
                         // earlier result.
-                        results[forwardConfig.requestId] = result;
+                        lock (results)
+                            results[forwardConfig.requestId] = result;
                     }
                     finally
                     {

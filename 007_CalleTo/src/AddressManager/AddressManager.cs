@@ -38,6 +38,11 @@ namespace CalleTo.AddressManager
         /// call tries them in this order and uses the first that answers.
         /// </summary>
         private readonly List<HttpClient> httpClients = new();
+        /// <summary>
+        /// Built once and shared by every registry-mode instance, so creating an instance builds no
+        /// further service provider.
+        /// </summary>
+        private static IHttpClientFactory httpClientFactory;
 
         public enum ConfigurationFrom
         {
@@ -91,7 +96,7 @@ namespace CalleTo.AddressManager
 
         [Obsolete("This way of object creation is deprecated. Use the new ServiceDiscoveryAddressManagerBuilder class to create " +
             " instead.Refer https://git.example/products/service-discovery/-/blob/master/README.md")]
-        private async Task CreateInstance(int AddressFrequency = 15000, Action<ConcurrentDictionary<string, List<AddressModel>>> action = null,
+        private void CreateInstance(int AddressFrequency = 15000, Action<ConcurrentDictionary<string, List<AddressModel>>> action = null,
            ConfigurationFrom configurationFrom = ConfigurationFrom.registry, string filename = "")
         {
             _log.Info("Service Discovery DLL Version:" + Assembly.GetAssembly(typeof(AddressManager))?.GetName().Version?.ToString());
@@ -113,7 +118,7 @@ namespace CalleTo.AddressManager
                     // The handler accepts a server certificate only when the platform reports no
                     // policy errors, so HTTPS registries with invalid certificates fail to
                     // connect.
-                    var httpClientFactory = new ServiceCollection().AddHttpClient("HttpClientWithSSLUntrusted")
+                    httpClientFactory ??= new ServiceCollection().AddHttpClient("HttpClientWithSSLUntrusted")
                        .ConfigurePrimaryHttpMessageHandler(() =>
                        {
                            return new HttpClientHandler()
@@ -579,9 +584,9 @@ namespace CalleTo.AddressManager
             catch (Exception ex)
             {
                 _log.Error("AddressTemplateParse " + ex.Message, ex);
-                // The exception message is returned in StatusMessage; Addresses is not set on this
-                // path.
-                parsedAddress.StatusCode = 1;
+                // The exception message is returned in StatusMessage with StatusCode 0; Addresses
+                // is not set on this path.
+                parsedAddress.StatusCode = 0;
                 parsedAddress.StatusMessage = ex.Message;
             }
             _log.Info("Parsed Address Returned");

@@ -16,7 +16,7 @@ namespace CalleTo.DiscoveryManager
         private static readonly Lazy<SyncAddressManagerSingleton> lazy = new(() => new SyncAddressManagerSingleton());
         private static int frequency;
         private ConcurrentDictionary<string, List<AddressModel>> CurrentAddresseslist;
-        private static bool isRunning = false;
+        private static int isRunning = 0;
         private Action<ConcurrentDictionary<string, List<AddressModel>>> mulitidelegates;
         private static readonly CancellationTokenSource source = new CancellationTokenSource();
         private static readonly CancellationToken token = source.Token;
@@ -86,16 +86,15 @@ namespace CalleTo.DiscoveryManager
                     {
                         _log.Warn("Initial call to service discovery failed");
                     }
-                    _log.Info($"SyncAddressManager status is-running :{isRunning}");
+                    _log.Info($"SyncAddressManager status is-running :{isRunning == 1}");
                     // isRunning is static and only guards the poll loop; the initial fetch and
-                    // callback above still run on every Start call. The check and set are not
-                    // atomic, so two concurrent Start calls can both start loops.
-                    if (!isRunning)
+                    // callback above still run on every Start call. The check and set are one
+                    // atomic step, so of two concurrent Start calls only one starts the loop.
+                    if (Interlocked.CompareExchange(ref isRunning, 1, 0) == 0)
                     {
                         try
                         {
                             _log.Info("SyncAddressManager is start running");
-                            isRunning = true;
                             // This await lasts as long as the poll loop, i.e. until the shared
                             // token is cancelled, so Start does not complete while polling is
                             // active.
@@ -103,7 +102,7 @@ namespace CalleTo.DiscoveryManager
                         }
                         finally
                         {
-                            isRunning = false;
+                            isRunning = 0;
                             _log.Info("Start method finally block called");
                         }
                     }

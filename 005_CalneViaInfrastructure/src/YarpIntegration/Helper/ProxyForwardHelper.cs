@@ -47,7 +47,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
             var resolvedQueryString = string.Empty;
 
             // Splits at the first '?', so "/a/b?x=1" gives path "/a/b" and query "?x=1"; the query
-            // keeps its leading '?' as QueryString requires.
+            // keeps its leading '?' as QueryString requires. Both parts are escaped as in a URI.
             var queryIndex = targetPath.IndexOf('?');
             if (queryIndex >= 0)
             {
@@ -63,7 +63,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                     Scheme = originalContext.Request.Scheme,
                     Host = originalContext.Request.Host,
                     PathBase = originalContext.Request.PathBase,
-                    Path = new PathString(resolvedPath),
+                    Path = PathString.FromUriComponent(resolvedPath),
                     QueryString = new QueryString(resolvedQueryString),
                     ContentType = originalContext.Request.ContentType,
                 },
@@ -77,9 +77,9 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                 if (contentType.StartsWith("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase))
                 {
                     var form = await originalContext.Request.ReadFormAsync();
-                    // Only the value is escaped, not the key; a field with several values is
-                    // joined into one string before escaping.
-                    var formString = string.Join("&", form.Select(kvp => $"{kvp.Key}={Uri.EscapeDataString(kvp.Value)}"));
+                    // Key and value are escaped; a field with several values is joined into one
+                    // string before escaping.
+                    var formString = string.Join("&", form.Select(kvp => $"{Uri.EscapeDataString(kvp.Key)}={Uri.EscapeDataString(kvp.Value)}"));
                     var bytes = System.Text.Encoding.UTF8.GetBytes(formString);
                     stepContext.Request.ContentLength = bytes.Length;
                     stepContext.Request.Body = new MemoryStream(bytes);
@@ -120,13 +120,11 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
 
             stepContext.Connection.RemoteIpAddress = originalContext.Connection.RemoteIpAddress;
 
-            // Cookies are re-serialised as one Cookie header because the new context has no parsed
-            // cookie source.
+            // The client's Cookie header is copied as sent, because the parsed cookies hold
+            // decoded values.
             if (originalContext.Request.Cookies.Count > 0)
             {
-                var cookieHeader = string.Join("; ",
-                    originalContext.Request.Cookies.Select(kvp => $"{kvp.Key}={kvp.Value}"));
-                stepContext.Request.Headers["Cookie"] = cookieHeader;
+                stepContext.Request.Headers["Cookie"] = originalContext.Request.Headers["Cookie"];
             }
 
             return stepContext;

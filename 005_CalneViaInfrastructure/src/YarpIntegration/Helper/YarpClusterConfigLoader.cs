@@ -83,10 +83,10 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                               .ToList()
                               .GroupBy(x => new { x.ServiceType, x.ServiceSubType, x.Protocol, x.ConditionFieldName });
 
-                // _clusterMappings is static and shared by every loader instance. It is cleared
-                // and then refilled in place with no locking, so readers of ClusterMappings can
-                // see a partial list while a build is running.
-                _clusterMappings.Clear();
+                // _clusterMappings is static and shared by every loader instance. The new list is
+                // filled aside and swapped in whole at the end, so readers of ClusterMappings see
+                // the old list or the new one, and a failed build leaves the old one.
+                var clusterMappings = new List<ClusterVersionMapping>();
 
                 foreach (var routeConfig in subtypesAndMinServiceVersion)
                 {
@@ -121,10 +121,10 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                     if (!string.IsNullOrWhiteSpace(conditionFieldName))
                     {
                         // Instances are grouped by the live value of the condition field, not by
-                        // the value written in the condition string. Each distinct value, null
-                        // included, produces its own set of clusters.
+                        // the value written in the condition string. Each distinct value produces
+                        // its own set of clusters; null and empty form one group.
                         instanceGroups = filteredServices
-                            .GroupBy(instance => GetConditionFieldValue(instance, conditionFieldName))
+                            .GroupBy(instance => GetConditionFieldValue(instance, conditionFieldName) ?? string.Empty)
                             .Select(g => (ConditionValue: g.Key, Instances: g.ToList()));
                     }
                     else
@@ -149,12 +149,11 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                             // With minimums 3 and 1 and instance versions 1, 2, 4 and 5, the first
                             // cluster gets version 5 and the second gets version 2, so no version
                             // lands in two clusters.
-                            int maxVersion = (clusterAddresses.Where(x => x.Version >= key.MinProductVersion && (!previousVersion.HasValue || x.Version < previousVersion.Value)))
-                                                      .Select(x => x.Version)
-                                                      .DefaultIfEmpty(0)
+                            int? maxVersion = (clusterAddresses.Where(x => x.Version >= key.MinProductVersion && (!previousVersion.HasValue || x.Version < previousVersion.Value)))
+                                                      .Select(x => (int?)x.Version)
                                                       .Max();
-                            // When nothing matches, maxVersion falls back to 0, and only addresses
-                            // whose version is exactly 0 are selected. The destination key depends
+                            // When nothing matches, maxVersion is null and no address is selected,
+                            // so the key gets no cluster. The destination key depends
                             // on string.GetHashCode, which is randomized per process in .NET, so
                             // destination IDs differ between runs.
                             var destinations = clusterAddresses.Where(x => x.Version == maxVersion && !string.IsNullOrWhiteSpace(x.Address))
@@ -162,8 +161,9 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                                                        .ToDictionary(x => $"{serviceType}_{x.Address.GetHashCode()}", x => new DestinationConfig { Address = x.Address });
 
                             string clusterId;
-                            // Include condition value in cluster ID if present
-                            if (!string.IsNullOrWhiteSpace(conditionFieldName) && !string.IsNullOrWhiteSpace(group.ConditionValue))
+                            // Include condition value in cluster ID whenever the route has a condition,
+                            // so an empty value does not take the ID of the unconditioned cluster.
+                            if (!string.IsNullOrWhiteSpace(conditionFieldName))
                             {
                                 string sanitizedConditionValue = group.ConditionValue;
                                 clusterId = string.IsNullOrWhiteSpace(protocol)
@@ -204,13 +204,13 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                                 ServiceType = serviceType,
                                 ServiceSubType = serviceSubType,
                                 Protocol = protocol,
-                                minServiceVersion = maxVersion,
+                                minServiceVersion = maxVersion.Value,
                                 ConditionFieldName = conditionFieldName,
                                 ConditionValue = group.ConditionValue
                             };
 
                             clusters.Add(clusterConfig);
-                            _clusterMappings.Add(clusterVersionMapping);
+                            clusterMappings.Add(clusterVersionMapping);
                             // previousVersion only advances when a cluster is emitted. A key group
                             // with no destinations leaves the cap where it was, so the next lower
                             // group can still pick versions that the skipped group would have
@@ -222,6 +222,8 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                         }
                     }
                 }
+
+                _clusterMappings = clusterMappings;
             }
             catch (Exception ex)
             {
@@ -247,7 +249,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                 Address? address = (!string.IsNullOrWhiteSpace(protocolKey)
                             ? addresses.FirstOrDefault(x => string.Equals(x.Key, protocolKey, StringComparison.OrdinalIgnoreCase))
                             // when protocol is empty, pick preferred order  REST => webapi => web => http
-                            : addresses.FirstOrDefault(x => x.Key is "rest" or "webapi" or "web" or "http"));
+                            : new[] { "rest", "webapi", "web", "http" }.Select(key => addresses.FirstOrDefault(x => x.Key == key)).FirstOrDefault(x => x != null));
 
                 if (address != null)
                 {

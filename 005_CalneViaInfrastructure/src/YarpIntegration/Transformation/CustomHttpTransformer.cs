@@ -127,7 +127,8 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
             // The hash key is recorded only when the cache write reports success.
             if (await ForwardCacheManager.SetForwardCacheWithHash(_cacheService, transformationStepContext, _forward, _transformed.HashKey))
             {
-                _requestIdToHashKey[_forward.requestId] = _transformed.HashKey!;
+                lock (_requestIdToHashKey)
+                    _requestIdToHashKey[_forward.requestId] = _transformed.HashKey!;
             }
 
             // Built again after the cache write instead of reusing the first context; both
@@ -160,7 +161,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
             {
                 _logger.Error($"Forwarder exception message: { error.Exception.Message}");
                 _logger.Error($"Forwarder exception stack trace: { error.Exception.StackTrace}");
-                throw new ArgumentNullException(
+                throw new HttpRequestException(
                     requestId != null
                         ? $"YARP forwarder error for {requestId} ({error.Error})"
                         : $"YARP forwarder error ({error.Error})",

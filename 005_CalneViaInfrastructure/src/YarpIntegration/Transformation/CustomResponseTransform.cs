@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.RegularExpressions;
 using CalneVia.Application.Models;
 using CalneVia.Contracts.Interfaces;
 using CalneVia.Infrastructure.Plugins;
@@ -98,10 +99,10 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
                 }
                 else if (contentType.Contains("json", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Every occurrence of the requestId text is replaced by the hash key, e.g.
-                    // $.step1.body becomes $.<hashKey>.body when requestId is step1. Substrings
-                    // match too. A null hashKey removes the occurrences.
-                    var updatedMappingExpression = mappingExpression!.Replace(forward.requestId, hashKey);
+                    // Every occurrence of the requestId as a whole name is replaced by the hash key,
+                    // e.g. $.step1.body becomes $.<hashKey>.body when requestId is step1, while
+                    // $.step10 stays. A null hashKey removes the occurrences.
+                    var updatedMappingExpression = Regex.Replace(mappingExpression!, $@"(?<!\w){Regex.Escape(forward.requestId)}(?!\w)", hashKey ?? string.Empty);
                     var transformedJson = JsonataTransformationHelper.TransformJsonOrThrow(responseTransformationContext, updatedMappingExpression);
                     // Keeps the backend media type but always encodes as UTF-8.
                     newContent = new StringContent(transformedJson, Encoding.UTF8, contentType);

@@ -43,8 +43,9 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
                 }
 
                 // Only $.-prefixed dotted names are evaluated, e.g. /users/$.body.id becomes
-                // /users/42. Quotes are trimmed. An empty, "undefined" or failing result becomes
-                // an empty segment. The regex times out after one second.
+                // /users/42. Quotes are trimmed and the value is escaped as one segment, so its own
+                // '/', '?' or '&' stay data. An empty, "undefined", "." or ".." or failing result
+                // becomes an empty segment. The regex times out after one second.
                 var regex = new Regex(@"\$\.[a-zA-Z0-9_.]+", RegexOptions.None, TimeSpan.FromSeconds(1));
                 string path = regex.Replace(rawPath, match =>
                 {
@@ -53,7 +54,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
                         var result = JsonataTransformationHelper.TransformJson(
                             requestTransformContext, match.Value)
                             .Trim('"');
-                        return string.IsNullOrEmpty(result) || result == "undefined" ? string.Empty : result;
+                        return string.IsNullOrEmpty(result) || result is "undefined" or "." or ".." ? string.Empty : Uri.EscapeDataString(result);
                     }
                     catch (Exception ex)
                     {
