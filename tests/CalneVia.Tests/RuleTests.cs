@@ -138,8 +138,8 @@ public class RuleTests
     public void TheSchemaAcceptsTheSampleServiceAndRejectsABrokenOne()
     {
         var folder = Directory.CreateTempSubdirectory("calnevia-schema").FullName;
-        var schema = Path.Combine(StackFixture.Root, "006_CalneViaWebApi/configschema.json");
-        File.Copy(Path.Combine(StackFixture.Root, "006_CalneViaWebApi/config/solution/services/sample.v1.json"), Path.Combine(folder, "sample.v1.json"));
+        var schema = Path.Combine(StackFixture.Root, "src/CalneVia.WebApi/configschema.json");
+        File.Copy(Path.Combine(StackFixture.Root, "src/CalneVia.WebApi/config/solution/services/sample.v1.json"), Path.Combine(folder, "sample.v1.json"));
 
         Assert.True(JsonSchemaValidator.ValidateServiceConfigurations(folder, schema));
 

@@ -103,7 +103,7 @@ public sealed class StackFixture : IAsyncLifetime
         Directory.CreateDirectory(Path.Combine(folder, "config/solution/api-docs"));
         foreach (var file in new[] { "configschema.json", "appsettings.json", "logger.json" })
         {
-            File.Copy(Path.Combine(Root, "006_CalneViaWebApi", file), Path.Combine(folder, file));
+            File.Copy(Path.Combine(Root, "src/CalneVia.WebApi", file), Path.Combine(folder, file));
         }
 
         File.WriteAllText(Path.Combine(folder, "config/solution/services", $"{name}.v1.json"), serviceFile);
@@ -116,7 +116,7 @@ public sealed class StackFixture : IAsyncLifetime
     public Process StartGatewayProcess(string folder, int port, Dictionary<string, string> environment, string arguments, StringBuilder output)
     {
         environment["SSL_CERT_FILE"] = _certificateFile;
-        var dll = Path.Combine(Root, "006_CalneViaWebApi/bin", BuildConfiguration, "net10.0/CalneVia.WebApi.dll");
+        var dll = Path.Combine(Root, "src/CalneVia.WebApi/bin", BuildConfiguration, "net10.0/CalneVia.WebApi.dll");
         return Start(dll, folder, $"--AppSettings:Listener_RestUrl=http://127.0.0.1:{port} --IAMSettings:IAMLoginUrl=https://127.0.0.1:{IdentityPort} {arguments}", environment, output);
     }
 
