@@ -100,7 +100,7 @@ var connectorsFile = Path.Combine(Path.GetTempPath(), "calleto-example-connector
 File.WriteAllText(connectorsFile, """{"Connectors":[{"ServiceType":"ORDERS","UniqueKey":"orders-local","Addresses":[{"Key":"rest","Value":"http://127.0.0.1:5101"}]}]}""");
 var localManager = await new ServiceDiscoveryAddressManagerBuilder()
     .SetFrequency(15000)
-    .SetConfigurationFrom(AddressManagerBuilder.ConfigurationFrom.File)
+    .SetConfigurationFrom(AddressManagerBuilder.ConfigurationFrom.local)
     .SetFileName(connectorsFile)
     .Build();
 Console.WriteLine($"GetAddressList(ORDERS): {string.Join(", ", (await localManager.GetAddressList("ORDERS")).Select(a => a.UniqueKey))}");

@@ -37,11 +37,6 @@ namespace CalleTo
         {
             local,
             registry,
-            // Other names of the same two sources: integration and File read the local file,
-            // AWSSecretManager the registry.
-            integration = local,
-            File = local,
-            AWSSecretManager = registry,
         }
         public static List<AddressModel> CurrentPublishedAddress { get; set; }
         public async Task CreateInstance(ServiceDiscoveryModelBuilder serviceDiscoveryModelBuilder)
@@ -160,7 +155,7 @@ namespace CalleTo
                     }
                 }
             }
-            _ = Task.FromResult(SyncAddressManagerSingleton.Instance.Start(serviceDiscoveryModelBuilder, httpClients));
+            _ = SyncAddressManagerSingleton.Instance.Start(serviceDiscoveryModelBuilder, httpClients);
             await Task.CompletedTask;
         }
 
@@ -187,7 +182,7 @@ namespace CalleTo
                 {
                     _log.Info($"GetAddressListCount {result.Count}");
                 }
-                return await Task.FromResult(ServiceDiscoveryHelper.GetOrderedList(result)).ConfigureAwait(false);
+                return ServiceDiscoveryHelper.GetOrderedList(result);
             }
             catch (Exception ex)
             {
@@ -205,7 +200,7 @@ namespace CalleTo
                 if (SyncAddressManagerSingleton.GetCurrentAddresseslist() != null && SyncAddressManagerSingleton.GetCurrentAddresseslist().ContainsKey(serviceType))
                 {
                     _log.Info("CurrentAddresseslist is not null");
-                    return await Task.FromResult(ServiceDiscoveryHelper.GetOrderedList(SyncAddressManagerSingleton.GetCurrentAddresseslist())[serviceType]).ConfigureAwait(false);
+                    return ServiceDiscoveryHelper.GetOrderedList(SyncAddressManagerSingleton.GetCurrentAddresseslist())[serviceType];
                 }
                 _log.Info("Address List is null so Getting Address  from API again");
                 var res = await CallServiceRegistryApi().ConfigureAwait(false);
@@ -213,7 +208,7 @@ namespace CalleTo
                 {
                     _log.Info("API Returns Data:" + res.Count.ToString());
                     res = ServiceDiscoveryHelper.GetOrderedList(res);
-                    return await Task.FromResult(res[serviceType]).ConfigureAwait(false);
+                    return res[serviceType];
                 }
                 return null;
             }
@@ -264,7 +259,7 @@ namespace CalleTo
                 {
                     _log.Info("API Returns Data:" + res.Count.ToString());
                     res = ServiceDiscoveryHelper.GetOrderedList(res);
-                    return await Task.FromResult(res[serviceType]).ConfigureAwait(false);
+                    return res[serviceType];
                 }
 
                 return null;
@@ -357,7 +352,7 @@ namespace CalleTo
                 parsedAddress.StatusMessage = ex.Message;
             }
             _log.Info("Parsed Address Returned");
-            return await Task.FromResult(parsedAddress).ConfigureAwait(false);
+            return parsedAddress;
         }
 
         public async Task<BaseResponse> PublishAddress(AddressModel addressModel)
@@ -378,9 +373,9 @@ namespace CalleTo
                 if (!result)
                 {
                     _log.Warn("Publish Failed after retry");
-                    return await Task.FromResult(new BaseResponse() { StatusCode = 0, StatusMessage = "Publish Failed after retry" }).ConfigureAwait(false);
+                    return new BaseResponse() { StatusCode = 0, StatusMessage = "Publish Failed after retry" };
                 }
-                var l = new List<ServiceAddressDataModel>();
+                var serviceAddressDataModels = new List<ServiceAddressDataModel>();
                 _log.Info("Looping all service discovery address");
                 foreach (AddressModel addressModel in addressModels)
                 {
@@ -403,12 +398,12 @@ namespace CalleTo
                         ProcessName = addressModel.ProcessName,
                         ProcessId = addressModel.ProcessId,
                     };
-                    l.Add(serviceAddressDataModel);
+                    serviceAddressDataModels.Add(serviceAddressDataModel);
 
                 }
 
                 _log.Info("PostAsJsonAsync called with publishRelativeUrl " + publishRelativeUrl);
-                using (HttpResponseMessage response = await _httpClient.PostAsJsonAsync(publishRelativeUrl, l).ConfigureAwait(false))
+                using (HttpResponseMessage response = await _httpClient.PostAsJsonAsync(publishRelativeUrl, serviceAddressDataModels).ConfigureAwait(false))
                 {
                     response.EnsureSuccessStatusCode();
                     var parsedResponse = await response.Content.ReadAsAsync<BaseResponse>().ConfigureAwait(false);
@@ -421,7 +416,7 @@ namespace CalleTo
             catch (Exception ex)
             {
                 _log.Error("PublishLocalAddress " + ex.Message, ex);
-                return await Task.FromResult(new BaseResponse() { StatusCode = 0, StatusCustomMessage = ex.StackTrace, StatusMessage = "Failed" }).ConfigureAwait(false);
+                return new BaseResponse() { StatusCode = 0, StatusCustomMessage = ex.StackTrace, StatusMessage = "Failed" };
             }
 
         }
@@ -440,7 +435,7 @@ namespace CalleTo
                 addressModel.ProcessName = GlobalConfigStore.ProcessName;
                 addressModel.ProcessId = GlobalConfigStore.ProcessId;
 
-                if (_mode == 0)
+                if (_mode == (int)ConfigurationFrom.local)
                 {
                     _log.Info("Local Publish, will not add in registry or redis");
                     if (CurrentPublishedAddress == null)
@@ -448,13 +443,13 @@ namespace CalleTo
                         CurrentPublishedAddress = new List<AddressModel> { };
                     }
                     CurrentPublishedAddress.Add(addressModel);
-                    return await Task.FromResult(new BaseResponse() { StatusCode = 1, StatusMessage = "Added in CurrentPublishedAddress" }).ConfigureAwait(false);
+                    return new BaseResponse() { StatusCode = 1, StatusMessage = "Added in CurrentPublishedAddress" };
                 }
                 var (result, _httpClient) = await HealthCheckServiceRegistryUrl("PublishAddress").ConfigureAwait(false);
                 if (!result)
                 {
                     _log.Warn("Publish Failed after retry");
-                    return await Task.FromResult(new BaseResponse() { StatusCode = 0, StatusMessage = "Publish Failed after retry" }).ConfigureAwait(false);
+                    return new BaseResponse() { StatusCode = 0, StatusMessage = "Publish Failed after retry" };
                 }
                 ServiceAddressDataModel serviceAddressDataModel = new ServiceAddressDataModel()
                 {
@@ -501,7 +496,7 @@ namespace CalleTo
             catch (Exception ex)
             {
                 _log.Error("Publish " + ex.Message, ex);
-                return await Task.FromResult(new BaseResponse() { StatusCode = 0, StatusCustomMessage = ex.StackTrace, StatusMessage = "Failed" }).ConfigureAwait(false);
+                return new BaseResponse() { StatusCode = 0, StatusCustomMessage = ex.StackTrace, StatusMessage = "Failed" };
             }
 
         }
@@ -527,23 +522,23 @@ namespace CalleTo
                 }
             }
 
-            return await Task.FromResult(new ServicesAddressDataModel() { StatusCode = 0, StatusCustomMessage = "Exception", StatusMessage = "Failed" }).ConfigureAwait(false);
+            return new ServicesAddressDataModel() { StatusCode = 0, StatusCustomMessage = "Exception", StatusMessage = "Failed" };
 
         }
         public async Task<BaseResponse> RemoveAddress(string serviceType, string uniquekey)
         {
             try
             {
-                if (_mode == 0)
+                if (_mode == (int)ConfigurationFrom.local)
                 {
                     _log.Warn("Removing address from local is denied");
-                    return await Task.FromResult(new BaseResponse() { StatusCode = 2, StatusMessage = "Removing address from local is denied" }).ConfigureAwait(false);
+                    return new BaseResponse() { StatusCode = 2, StatusMessage = "Removing address from local is denied" };
                 }
                 var (result, _httpClient) = await HealthCheckServiceRegistryUrl("RemoveAddress").ConfigureAwait(false);
                 if (!result)
                 {
                     _log.Warn("RemoveAddress Failed after retry");
-                    return await Task.FromResult(new BaseResponse() { StatusCode = 0, StatusMessage = "RemoveAddress failed after retry" }).ConfigureAwait(false);
+                    return new BaseResponse() { StatusCode = 0, StatusMessage = "RemoveAddress failed after retry" };
                 }
                 using (HttpResponseMessage response = await _httpClient.DeleteAsync(new Uri("/api/v1/serviceregistry/remove/" + serviceType + "/" + uniquekey, UriKind.Relative)).ConfigureAwait(false))
                 {
@@ -555,8 +550,8 @@ namespace CalleTo
                         var record = CurrentPublishedAddress?.Find(w => w.UniqueKey == uniquekey && w.ServiceType == serviceType);
                         if (record != null)
                         {
-                            bool result1 = CurrentPublishedAddress.Remove(record);
-                            _log.Info($"Item Removed from the currentPublishedAddress :removed status is {result1}");
+                            bool removed = CurrentPublishedAddress.Remove(record);
+                            _log.Info($"Item Removed from the currentPublishedAddress :removed status is {removed}");
                         }
                     }
                     return parsedResponse;
@@ -566,13 +561,12 @@ namespace CalleTo
             catch (Exception ex)
             {
                 _log.Error("RemoveAddress " + ex.Message, ex);
-                return await Task.FromResult(new BaseResponse() { StatusCode = 0, StatusCustomMessage = ex.Message, StatusMessage = "Failed" }).ConfigureAwait(false);
+                return new BaseResponse() { StatusCode = 0, StatusCustomMessage = ex.Message, StatusMessage = "Failed" };
             }
         }
         private async Task<(bool, HttpClient)> HealthCheckServiceRegistryUrl(string Operation)
         {
             _log.Info("HealthCheckServiceRegistryUrl");
-            var result = true;
             var retry = 0;
             try
             {
@@ -589,11 +583,11 @@ namespace CalleTo
                                     if (response.IsSuccessStatusCode)
                                     {
                                         _log.Info($"Service discovery api ({httpClient.BaseAddress}) is healthy ");
-                                        return (result, httpClient);
+                                        return (true, httpClient);
                                     }
                                     else
                                     {
-                                        if (retry > 12)
+                                        if (retry > Constant.RetryConstant)
                                         {
                                             return (false, null);
                                         }
@@ -609,15 +603,14 @@ namespace CalleTo
                         _log.Info($"Retrying {retry} the operation {Operation}");
                         await Task.Delay(5000);
                         retry += 1;
-                        if (retry > 12)
+                        if (retry > Constant.RetryConstant)
                         {
-                            result = false;
-                            return (result, null);
+                            return (false, null);
                         }
                     }
                     catch (HttpRequestException)
                     {
-                        if (retry > 12) { return (false, null); }
+                        if (retry > Constant.RetryConstant) { return (false, null); }
                         _log.Error($"Catch block retrying  {retry} the  operation {Operation}");
                         await Task.Delay(5000).ConfigureAwait(false);
                         retry += 1;

@@ -38,8 +38,8 @@ namespace CalleTo
         {
             serviceDiscoveryModel.ConfigurationFrom = ConfigurationFrom;
             // Keeps Mode in step with the source: registry maps to registry and any other source
-            // maps to integration. Calling the other overload afterwards replaces this Mode.
-            serviceDiscoveryModel.Mode = ConfigurationFrom == AddressManager.AddressManager.ConfigurationFrom.registry ? AddressManagerBuilder.ConfigurationFrom.registry : AddressManagerBuilder.ConfigurationFrom.integration;
+            // maps to local. Calling the other overload afterwards replaces this Mode.
+            serviceDiscoveryModel.Mode = ConfigurationFrom == AddressManager.AddressManager.ConfigurationFrom.registry ? AddressManagerBuilder.ConfigurationFrom.registry : AddressManagerBuilder.ConfigurationFrom.local;
             return this;
         }
 
@@ -91,7 +91,7 @@ namespace CalleTo
             // CreateInstance must finish before the builder is returned, so callers never receive
             // a half-initialised manager.
             await serviceDiscoveryAddressManager.CreateInstance(serviceDiscoveryModel).ConfigureAwait(false);
-            return await Task.FromResult(serviceDiscoveryAddressManager).ConfigureAwait(false);
+            return serviceDiscoveryAddressManager;
         }
 
         /// <summary>

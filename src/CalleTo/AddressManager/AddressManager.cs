@@ -195,18 +195,18 @@ namespace CalleTo.AddressManager
                 _log.Info("Checking Environment variable TTF_REGISTRYLOCAL has value");
                 // When this environment variable is set, its path takes precedence over the
                 // filename argument and LocalFilePath is left unchanged.
-                var FromEnvType = ServiceDiscoveryHelper.GetEnvironmentVariable("TTF_REGISTRYLOCAL");
-                _log.Info("Environment variable TTF_REGISTRYLOCAL value is " + FromEnvType);
+                var environmentValue = ServiceDiscoveryHelper.GetEnvironmentVariable("TTF_REGISTRYLOCAL");
+                _log.Info("Environment variable TTF_REGISTRYLOCAL value is " + environmentValue);
 
-                if (!string.IsNullOrEmpty(FromEnvType))
+                if (!string.IsNullOrEmpty(environmentValue))
                 {
                     // The environment path only has to exist; unlike a filename argument, it is
                     // not required to be absolute.
-                    if (File.Exists(FromEnvType) == false)
-                        throw new NotSupportedException("File not found  " + FromEnvType + " Taking file from environment variable , please check environment TTF_REGISTRYLOCAL has proper path");
+                    if (File.Exists(environmentValue) == false)
+                        throw new NotSupportedException("File not found  " + environmentValue + " Taking file from environment variable , please check environment TTF_REGISTRYLOCAL has proper path");
 
                     _log.Info("Overriding file which passed from constructor and considering environment variable 'TTF_REGISTRYLOCAL' value as a file name");
-                    filename = FromEnvType;
+                    filename = environmentValue;
                     _log.Info("Configurations values will take from " + filename);
 
                 }
@@ -267,9 +267,9 @@ namespace CalleTo.AddressManager
 
             // Start receives the same httpClients list that this instance uses for its own direct
             // registry calls.
-            Task.FromResult(SyncAddressManagerSingleton.Instance.Start(
+            _ = SyncAddressManagerSingleton.Instance.Start(
                     serviceDiscoveryModel,
-                    httpClients));
+                    httpClients);
 
             _log.Info("Calling SyncAddressManagerSingleton.Instance.Start Success");
         }
@@ -299,7 +299,7 @@ namespace CalleTo.AddressManager
 
                 // The cached dictionary from the singleton is used first; the registry is queried
                 // only when no cache exists yet.
-                var AdressListInMemory = CalleTo.DiscoveryManager.SyncAddressManagerSingleton.GetCurrentAddresseslist();
+                var AdressListInMemory = SyncAddressManagerSingleton.GetCurrentAddresseslist();
 
                 if (AdressListInMemory == null)
                 {
@@ -312,7 +312,7 @@ namespace CalleTo.AddressManager
                 else
                     _log.Info($"GetAddressListCount {AdressListInMemory.Count}");
 
-                return await Task.FromResult<ConcurrentDictionary<string, List<AddressModel>>>(AdressListInMemory).ConfigureAwait(false);
+                return AdressListInMemory;
             }
             catch (Exception ex)
             {
@@ -338,13 +338,12 @@ namespace CalleTo.AddressManager
 
                 // A cached dictionary that lacks this key is treated like a missing cache, so the
                 // registry is queried for the full list.
-                if (DiscoveryManager.SyncAddressManagerSingleton.GetCurrentAddresseslist() is not null
-                    && DiscoveryManager.SyncAddressManagerSingleton.GetCurrentAddresseslist().ContainsKey(serviceType))
+                if (SyncAddressManagerSingleton.GetCurrentAddresseslist() is not null
+                    && SyncAddressManagerSingleton.GetCurrentAddresseslist().ContainsKey(serviceType))
                 {
                     _log.Info("CurrentAddresseslist is not null");
 
-                    return await Task.FromResult(DiscoveryManager.SyncAddressManagerSingleton.GetCurrentAddresseslist()[serviceType])
-                                                                                                                        .ConfigureAwait(false);
+                    return SyncAddressManagerSingleton.GetCurrentAddresseslist()[serviceType];
                 }
                 else
                 {
@@ -358,7 +357,7 @@ namespace CalleTo.AddressManager
 
                         // The indexer throws KeyNotFoundException when the fetched list also lacks
                         // the service type; the catch below turns that into null.
-                        return await Task.FromResult(addresses[serviceType]).ConfigureAwait(false);
+                        return addresses[serviceType];
                     }
                     else
                     {
@@ -384,7 +383,7 @@ namespace CalleTo.AddressManager
             try
             {
                 _log.Info("GetAddressListValueTask start");
-                var AdressListInMemory = CalleTo.DiscoveryManager.SyncAddressManagerSingleton.GetCurrentAddresseslist();
+                var AdressListInMemory = SyncAddressManagerSingleton.GetCurrentAddresseslist();
 
                 if (AdressListInMemory == null)
                 {
@@ -419,14 +418,14 @@ namespace CalleTo.AddressManager
             {
                 _log.Info("GetAddressListValueTask start " + serviceType);
 
-                if (DiscoveryManager.SyncAddressManagerSingleton.GetCurrentAddresseslist() is not null
-                    && DiscoveryManager.SyncAddressManagerSingleton.GetCurrentAddresseslist().ContainsKey(serviceType))
+                if (SyncAddressManagerSingleton.GetCurrentAddresseslist() is not null
+                    && SyncAddressManagerSingleton.GetCurrentAddresseslist().ContainsKey(serviceType))
                 {
                     _log.Info("CurrentAddresseslist is not null");
 
                     // Returns the cached list object itself, so changes the caller makes to it are
                     // seen through the cache.
-                    return DiscoveryManager.SyncAddressManagerSingleton.GetCurrentAddresseslist()[serviceType];
+                    return SyncAddressManagerSingleton.GetCurrentAddresseslist()[serviceType];
                 }
                 else
                 {
@@ -440,7 +439,7 @@ namespace CalleTo.AddressManager
 
                         // A missing service type throws here and ends in the catch, which returns
                         // null.
-                        return await Task.FromResult(addresses[serviceType]).ConfigureAwait(false);
+                        return addresses[serviceType];
                     }
                     else
                     {
@@ -484,9 +483,7 @@ namespace CalleTo.AddressManager
                         // registry instead of parsing an error body.
                         response.EnsureSuccessStatusCode();
 
-                        var addresHeader = await response.Content.ReadAsAsync<ConcurrentDictionary<string, List<AddressModel>>>().ConfigureAwait(false);
-
-                        return addresHeader;
+                        return await response.Content.ReadAsAsync<ConcurrentDictionary<string, List<AddressModel>>>().ConfigureAwait(false);
                     }
 
                 }
@@ -552,7 +549,7 @@ namespace CalleTo.AddressManager
 
                 // Flattens the Address entries of every GlobalRegistry model into one list. When
                 // two entries share a key, Find picks the first in this order.
-                var existingAddressListFromGlobalRegistry = addressModel.SelectMany(s => s.Addresses).ToList(); ;
+                var existingAddressListFromGlobalRegistry = addressModel.SelectMany(s => s.Addresses).ToList();
                 _log.Info("SelectMany Completed");
 
                 foreach (var item in addressItem)
@@ -590,7 +587,7 @@ namespace CalleTo.AddressManager
                 parsedAddress.StatusMessage = ex.Message;
             }
             _log.Info("Parsed Address Returned");
-            return await Task.FromResult(parsedAddress).ConfigureAwait(false);
+            return parsedAddress;
         }
 
         /// <summary>
@@ -618,11 +615,11 @@ namespace CalleTo.AddressManager
 
                     CurrentPublishedAddress.Add(addressModel);
 
-                    return await Task.FromResult(new BaseResponse
+                    return new BaseResponse
                     {
                         StatusCode = 1,
                         StatusMessage = "Added in CurrentPublishedAddress",
-                    }).ConfigureAwait(false);
+                    };
 
                 }
 
@@ -633,15 +630,15 @@ namespace CalleTo.AddressManager
                 if (retryStatus == false)
                 {
                     _log.Warn("Publish Failed after retry");
-                    return await Task.FromResult(new BaseResponse
+                    return new BaseResponse
                     {
                         StatusCode = 0,
                         StatusMessage = "Publish Failed after retry"
-                    }).ConfigureAwait(false);
+                    };
 
                 }
 
-                var serviceAgrTemp = new ServiceAddressDataModel
+                var serviceAddressDataModel = new ServiceAddressDataModel
                 {
                     Addresses = addressModel.Addresses,
                     HealthCheckAddress = addressModel.HealthCheckAddress,
@@ -656,13 +653,13 @@ namespace CalleTo.AddressManager
                     DoHealthCheckAfter = addressModel.DoHealthCheckAfter,
                 };
 
-                using (HttpResponseMessage response = await client.PostAsJsonAsync("api/v1/serviceregistry/publish", serviceAgrTemp).ConfigureAwait(false))
+                using (HttpResponseMessage response = await client.PostAsJsonAsync("api/v1/serviceregistry/publish", serviceAddressDataModel).ConfigureAwait(false))
                 {
                     response.EnsureSuccessStatusCode();
-                    var rm = await response.Content.ReadAsAsync<BaseResponse>().ConfigureAwait(false);
+                    var parsedResponse = await response.Content.ReadAsAsync<BaseResponse>().ConfigureAwait(false);
                     // The address is recorded only when the registry reports StatusCode 1; other
                     // values are passed back to the caller unchanged.
-                    if (rm.StatusCode == 1)
+                    if (parsedResponse.StatusCode == 1)
                     {
 
                         if (CurrentPublishedAddress is null)
@@ -671,19 +668,19 @@ namespace CalleTo.AddressManager
                         }
                         CurrentPublishedAddress.Add(addressModel);
                     }
-                    return rm;
+                    return parsedResponse;
                 }
             }
             catch (Exception ex)
             {
                 _log.Error("PublishAddress " + ex.Message, ex);
 
-                return await Task.FromResult(new BaseResponse
+                return new BaseResponse
                 {
                     StatusCode = 0,
                     StatusCustomMessage = ex.StackTrace,
                     StatusMessage = "Failed"
-                }).ConfigureAwait(false);
+                };
             }
         }
 
@@ -706,9 +703,7 @@ namespace CalleTo.AddressManager
                     {
                         response.EnsureSuccessStatusCode();
 
-                        var serviceAddressInfo = await response.Content.ReadAsAsync<ServicesAddressDataModel>().ConfigureAwait(false);
-
-                        return serviceAddressInfo;
+                        return await response.Content.ReadAsAsync<ServicesAddressDataModel>().ConfigureAwait(false);
                     }
 
                 }
@@ -720,12 +715,12 @@ namespace CalleTo.AddressManager
 
             // This failure object is returned both when all registries fail and when no clients
             // exist.
-            return await Task.FromResult(new ServicesAddressDataModel
+            return new ServicesAddressDataModel
             {
                 StatusCode = 0,
                 StatusCustomMessage = "Exception",
                 StatusMessage = "Failed"
-            }).ConfigureAwait(false);
+            };
         }
 
 
@@ -740,11 +735,11 @@ namespace CalleTo.AddressManager
                 if (_configurationFrom == (int)ConfigurationFrom.local)
                 {
                     _log.Warn("Removing address from local is denied");
-                    return await Task.FromResult(new BaseResponse
+                    return new BaseResponse
                     {
                         StatusCode = 2,
                         StatusMessage = "Removing address from local is denied"
-                    }).ConfigureAwait(false);
+                    };
                 }
 
                 var (retryStatus, client) = await HealthCheckServiceRegistryUrl("RemoveAddress").ConfigureAwait(false);
@@ -752,11 +747,11 @@ namespace CalleTo.AddressManager
                 if (retryStatus == false)
                 {
                     _log.Warn("RemoveAddress Failed after retry");
-                    return await Task.FromResult(new BaseResponse
+                    return new BaseResponse
                     {
                         StatusCode = 0,
                         StatusMessage = "RemoveAddress failed after retry"
-                    }).ConfigureAwait(false);
+                    };
 
                 }
 
@@ -765,35 +760,35 @@ namespace CalleTo.AddressManager
                 using (HttpResponseMessage response = await client.DeleteAsync(path).ConfigureAwait(false))
                 {
                     response.EnsureSuccessStatusCode();
-                    var rm = await response.Content.ReadAsAsync<BaseResponse>().ConfigureAwait(false);
+                    var parsedResponse = await response.Content.ReadAsAsync<BaseResponse>().ConfigureAwait(false);
 
-                    if (rm.StatusCode == 1)
+                    if (parsedResponse.StatusCode == 1)
                     {
                         _log.Info("Remove Address Success for serviceType:" + serviceType + " and uniquekey " + uniquekey);
 
                         // Local cleanup happens only after the registry confirms with StatusCode
                         // 1, and it needs both the key and the service type to match.
-                        var temp = CurrentPublishedAddress?.Find(w => w.UniqueKey == uniquekey && w.ServiceType == serviceType);
-                        if (temp != null)
+                        var record = CurrentPublishedAddress?.Find(w => w.UniqueKey == uniquekey && w.ServiceType == serviceType);
+                        if (record != null)
                         {
-                            var status = CurrentPublishedAddress.Remove(temp);
+                            var status = CurrentPublishedAddress.Remove(record);
                             _log.Info($"Item Removed from the currentPublishedAddress :removed status is {status}");
                         }
 
                     }
-                    return rm;
+                    return parsedResponse;
                 }
             }
             catch (Exception ex)
             {
                 _log.Error("RemoveAddress " + ex.Message, ex);
 
-                return await Task.FromResult(new BaseResponse
+                return new BaseResponse
                 {
                     StatusCode = 0,
                     StatusCustomMessage = ex.Message,
                     StatusMessage = "Failed"
-                }).ConfigureAwait(false);
+                };
             }
         }
         /// <summary>
@@ -806,7 +801,6 @@ namespace CalleTo.AddressManager
         private async Task<(bool, HttpClient httpClient)> HealthCheckServiceRegistryUrl(string Operation)
         {
 
-            var result = true;
             var retry = 0;
             try
             {
@@ -827,11 +821,11 @@ namespace CalleTo.AddressManager
                                 {
 
                                     _log.Info($"Service Discovery api ({httpClient.BaseAddress}) is healthy ");
-                                    return (result, httpClient);
+                                    return (true, httpClient);
                                 }
                                 else
                                 {
-                                    if (retry > 12)
+                                    if (retry > Constant.RetryConstant)
                                         return (false, null);
 
                                 }
@@ -851,7 +845,7 @@ namespace CalleTo.AddressManager
                         await Task.Delay(5000);
 
                         // Counts completed passes over all clients, not individual requests.
-                        if (++retry > 12)
+                        if (++retry > Constant.RetryConstant)
                             return (false, null);
 
 
@@ -861,7 +855,7 @@ namespace CalleTo.AddressManager
 
 
 
-                        if (retry > 12)
+                        if (retry > Constant.RetryConstant)
                             return (false, null);
 
                         _log.Error($"Catch Retrying  {retry} the  Operation {Operation}");

@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Net.Http.Formatting;
 using CalleTo.Model;
 using Logger = Drarano.Core.Logger.Logger;
-using global::CalleTo.Helper;
+using CalleTo.Helper;
 
 namespace CalleTo.DiscoveryManager
 {
@@ -42,11 +42,11 @@ namespace CalleTo.DiscoveryManager
                 frequency = serviceDiscoveryModelBuilder.AddressFrequency;
                 if (string.IsNullOrEmpty(Drarano.Core.GlobalConfigStore.IP))
                 {
-                    global::CalleTo.Helper.ServiceDiscoveryHelper.IpAddress = global::CalleTo.Helper.ServiceDiscoveryHelper.GetIPv4();
+                    ServiceDiscoveryHelper.IpAddress = ServiceDiscoveryHelper.GetIPv4();
                 }
                 else
                 {
-                    global::CalleTo.Helper.ServiceDiscoveryHelper.IpAddress = Drarano.Core.GlobalConfigStore.IP;
+                    ServiceDiscoveryHelper.IpAddress = Drarano.Core.GlobalConfigStore.IP;
                 }
                 _log.Info("Updated one time local frequency from address frequency");
                 if (serviceDiscoveryModelBuilder.Mode == AddressManagerBuilder.ConfigurationFrom.registry)
@@ -58,15 +58,15 @@ namespace CalleTo.DiscoveryManager
                         mulitidelegates += serviceDiscoveryModelBuilder.ActionCallBack;
                     }
                     _log.Info("Start called");
-                    RegistryApiResponse s = await CallGetAllAddressApi(httpClient).ConfigureAwait(false);//initial call
+                    RegistryApiResponse registryAPIResponse = await CallGetAllAddressApi(httpClient).ConfigureAwait(false);//initial call
 
                     // StatusCode 1 is set only after a 2xx response whose body was read; -1 means
                     // every client failed with HttpRequestException on the last try, 0 any other
                     // failure. On failure the list is left as it was, possibly null until a later
                     // poll succeeds.
-                    if (s.StatusCode == 1)
+                    if (registryAPIResponse.StatusCode == 1)
                     {
-                        CurrentAddresseslist = s.Apiresponse;
+                        CurrentAddresseslist = registryAPIResponse.Apiresponse;
                         if (serviceDiscoveryModelBuilder.ActionCallBack != null)
                         {
                             try
@@ -120,7 +120,6 @@ namespace CalleTo.DiscoveryManager
             {
                 _log.Error("Start " + ex.Message, ex);
             }
-            await Task.CompletedTask;
         }
         /// <summary>
         /// Local mode reads the file once; there is no polling and no later notification. A missing
@@ -143,13 +142,13 @@ namespace CalleTo.DiscoveryManager
                     // Groups by ServiceType; every group has at least one element, so item[0] is
                     // safe and gives the group's key. A null ServiceType would make TryAdd throw
                     // ArgumentNullException, caught in Start.
-                    List<List<AddressModel>> grouphead = addressModellocal.Connectors.GroupBy(u => u.ServiceType).Select(grp => grp.ToList()).ToList();
+                    List<List<AddressModel>> groups = addressModellocal.Connectors.GroupBy(u => u.ServiceType).Select(grp => grp.ToList()).ToList();
                     _log.Info("GroupBy and Select is Success");
                     ConcurrentDictionary<string, List<AddressModel>> serviceRegistery = new ConcurrentDictionary<string, List<AddressModel>>();
                     _log.Info("Start Preparing your Addresses");
-                    foreach (var item in grouphead)
+                    foreach (var item in groups)
                     {
-                        serviceRegistery.TryAdd((item[0].ServiceType), item);
+                        serviceRegistery.TryAdd(item[0].ServiceType, item);
                     }
                     _log.Info($"Address List Prepared and Count is {serviceRegistery.Count}");
                     this.CurrentAddresseslist = serviceRegistery;

@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using CalneVia.Application.Interfaces;
+using CalneVia.Contracts.Models;
 using CalneVia.Infrastructure.Interfaces;
 using CalneVia.Infrastructure.Repositories;
 using CalneVia.Infrastructure.Services;
@@ -36,7 +37,7 @@ public static class ServiceDiscoverExtensions
     /// Every discovery type is a singleton, so the callback and the state it touches are shared for
     /// the life of the application.
     /// </summary>
-    public static IServiceCollection AddServiceDisoverServices(this IServiceCollection services)
+    public static IServiceCollection AddServiceDiscoverServices(this IServiceCollection services)
     {
         try
         {
@@ -48,7 +49,7 @@ public static class ServiceDiscoverExtensions
         }
         catch (Exception ex)
         {
-            _logger.Error($"Error in AddServiceDisoverServices: {ex}");
+            _logger.Error($"Error in AddServiceDiscoverServices: {ex}");
         }
 
 
@@ -60,41 +61,41 @@ public static class ServiceDiscoverExtensions
 
         #region Service Discovery
         var configuration = app.ApplicationServices.GetRequiredService<IConfiguration>();
-        var _serviceDiscoveryState = app.ApplicationServices.GetRequiredService<IServiceDiscoveryState>();
-        var _iAddressManagerService = app.ApplicationServices.GetRequiredService<AddressManagerService>();
+        var serviceDiscoveryState = app.ApplicationServices.GetRequiredService<IServiceDiscoveryState>();
+        var addressManagerService = app.ApplicationServices.GetRequiredService<AddressManagerService>();
 
         // The scope is disposed when this method returns, but the callback still uses the services
         // resolved from it; they are singletons, which keeps them valid.
         using var scope = app.ApplicationServices.CreateScope();
         var yarpConfigProvider = scope.ServiceProvider.GetRequiredService<IYarpConfigProvider>();
-        var _yarpConfigReloader = scope.ServiceProvider.GetRequiredService<YarpConfigReloader>();
-        var _yarpClusterConfigLoader = scope.ServiceProvider.GetRequiredService<YarpClusterConfigLoader>();
+        var yarpConfigReloader = scope.ServiceProvider.GetRequiredService<YarpConfigReloader>();
+        var yarpClusterConfigLoader = scope.ServiceProvider.GetRequiredService<YarpClusterConfigLoader>();
 
         // The path is relative to the application binaries, not the working directory.
-        var _path = Path.Combine(AppContext.BaseDirectory, "config/app/service-discovery.json");
+        var path = Path.Combine(AppContext.BaseDirectory, "config/app/service-discovery.json");
         // The refresh frequency defaults to 50000 when not set. A "ServiceDiscoveryFrom" value of
-        // exactly "0" reads the file; any other value, or none, uses AWS Secrets Manager.
+        // exactly "0" reads the file; any other value, or none, uses the registry.
         IServiceDiscoveryAddressManagerBuilder builder = new ServiceDiscoveryAddressManagerBuilder()
             .SetFrequency(configuration.GetSection("AppSettings").GetValue<int?>("ServiceDiscoveryRefreshFrequency").GetValueOrDefault(50000))
-            .SetConfigurationFrom(configuration.GetSection("AppSettings").GetValue<string>("ServiceDiscoveryFrom") == "0" ? AddressManagerBuilder.ConfigurationFrom.File : AddressManagerBuilder.ConfigurationFrom.AWSSecretManager)
-            .SetFileName(_path)
+            .SetConfigurationFrom(configuration.GetSection("AppSettings").GetValue<string>("ServiceDiscoveryFrom") == "0" ? AddressManagerBuilder.ConfigurationFrom.local : AddressManagerBuilder.ConfigurationFrom.registry)
+            .SetFileName(path)
             .SetActionCallBack(services =>
             {
                 // Local time, stamped before any work, so it records failed refreshes too.
-                _serviceDiscoveryState.LastCallbackTime = DateTime.Now;
-                using (Drarano.Core.Logger.Logger.PushProperty("CorrelationId", Guid.NewGuid()))
+                serviceDiscoveryState.LastCallbackTime = DateTime.Now;
+                using (Drarano.Core.Logger.Logger.PushProperty(AppConstants.CorrelationLoggerKey, Guid.NewGuid()))
                 {
                     _logger.Info($"Getting Services from Service Discovery. Service Count: {services.Count}");
                     try
                     {
-                        var clusters = _yarpClusterConfigLoader.GenerateClusterConfigs(services, yarpConfigProvider);
+                        var clusters = yarpClusterConfigLoader.GenerateClusterConfigs(services, yarpConfigProvider);
                         // An empty cluster list leaves the current proxy config unchanged instead
                         // of clearing it.
                         if (clusters.Any())
                         {
                             // Routes are carried over from the current config; only the clusters
                             // change.
-                            _yarpConfigReloader.ReloadRoutesAndClusters(yarpConfigProvider.GetConfig().Routes, clusters);
+                            yarpConfigReloader.ReloadRoutesAndClusters(yarpConfigProvider.GetConfig().Routes, clusters);
                         }
                     }
                     catch (Exception ex)
@@ -107,11 +108,11 @@ public static class ServiceDiscoverExtensions
             .AddHeaders(new Dictionary<string, string>
             {
 
-                { "X-InvokedBy", "CalneVia" }
+                { AppConstants.InvokedByHeaderKey, AppConstants.ServiceName }
             });
 
         // Starts periodic discovery; the first callback may run before or after this returns.
-        await _iAddressManagerService.InitializeAsync(builder);
+        await addressManagerService.InitializeAsync(builder);
         #endregion
         return app;
     }
