@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Configuration;
 using CalneVia.Application.Interfaces;
+using CalneVia.Contracts.Models;
 using CalleTo.DiscoveryManager;
 using Drarano.Core.Logger;
 using Drarano.Core.Interfaces;
@@ -32,7 +33,7 @@ public class AppConfiguration : IAppConfiguration
 
     public string GetInstanceId()
     {
-        return $"{"CalneVia"}-{BitConverter.ToString((GetMainIPv4() ?? IPAddress.Loopback).GetAddressBytes())}-{GetPort()}".ToUpper();
+        return $"{AppConstants.ServiceName}-{BitConverter.ToString((GetMainIPv4() ?? IPAddress.Loopback).GetAddressBytes())}-{GetPort()}".ToUpper();
     }
 
     /// <summary>

@@ -31,11 +31,11 @@ public class RuleTests
         var plain = new Route { request = new Request { path = "/api/files/a/b" } };
         const string requestContext = """{"body":{"id":42,"ref":"a/../b?x=1"},"query":{"q":"1"}}""";
 
-        Assert.Equal("/files/a/b?x=1", await ForwardPathTransformer.TransformForwradPath(context, new("S", ForwardTo("/files/{**catch-all}")), catchAll, "{}"));
-        Assert.Equal("/users/42?q=1", await ForwardPathTransformer.TransformForwradPath(context,
+        Assert.Equal("/files/a/b?x=1", await ForwardPathTransformer.TransformForwardPath(context, new("S", ForwardTo("/files/{**catch-all}")), catchAll, "{}"));
+        Assert.Equal("/users/42?q=1", await ForwardPathTransformer.TransformForwardPath(context,
             new("S", ForwardTo("/users/$.body.id?q=$.query.q&none=$.query.none&empty=&flag")), plain, requestContext));
-        Assert.Equal("/a/b", await ForwardPathTransformer.TransformForwradPath(context, new("S", ForwardTo("/a//$.body.missing/b/")), plain, requestContext));
-        Assert.Equal("/users/a%2F..%2Fb%3Fx%3D1", await ForwardPathTransformer.TransformForwradPath(context, new("S", ForwardTo("/users/$.body.ref")), plain, requestContext));
+        Assert.Equal("/a/b", await ForwardPathTransformer.TransformForwardPath(context, new("S", ForwardTo("/a//$.body.missing/b/")), plain, requestContext));
+        Assert.Equal("/users/a%2F..%2Fb%3Fx%3D1", await ForwardPathTransformer.TransformForwardPath(context, new("S", ForwardTo("/users/$.body.ref")), plain, requestContext));
     }
 
     [Fact]

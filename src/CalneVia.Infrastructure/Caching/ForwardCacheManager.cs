@@ -63,7 +63,7 @@ public static class ForwardCacheManager
             // An expiresAt already in the past resolves to 0, so nothing is written.
             if (hasValidEntry && hashEntry.Count > 0 && cacheExpirySeconds is > 0)
             {
-                await cacheService.SetAsync($"{cacheKey}", hashEntry, cacheExpirySeconds.Value);
+                await cacheService.SetAsync(cacheKey, hashEntry, cacheExpirySeconds.Value);
                 _logger.Info($"Added cache for requestId {forwardConfig.requestId} with Key: {cacheKey} and TTL:{cacheExpirySeconds} Seconds");
                 return true;
             }
@@ -175,7 +175,7 @@ public static class ForwardCacheManager
                 cachedValues[cacheEntry.key] = value;
             }
 
-            var cacheKeys = Utility.HttpRequestJsonBuilder.ParseCacheKeys((Dictionary<string, object>)cacheService.GetAllKeyValuePairs());
+            var cacheKeys = Utility.HttpRequestJsonBuilder.ParseCacheKeys(cacheService.GetAllKeyValuePairs());
             var contextData = new System.Text.Json.Nodes.JsonObject
             {
                 ["cacheKeys"] = cacheKeys

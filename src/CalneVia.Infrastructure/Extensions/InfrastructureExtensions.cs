@@ -28,7 +28,7 @@ namespace CalneVia.Infrastructure.Extensions
             // Must run before the discovery services, since it registers the proxy config
             // provider, reloader and cluster loader that discovery later resolves.
             await services.AddYarpConfiguration();
-            services.AddServiceDisoverServices();
+            services.AddServiceDiscoverServices();
             services.AddSingleton<ServiceDiscoveryService>();
             #endregion
 

@@ -26,7 +26,7 @@ public static class HttpBodyUtils
     /// <summary>
     /// Reads the response body written so far and leaves the stream rewound and open.
     /// </summary>
-    public static Task<string> ReadResponsetBodyAsync(HttpContext context)
+    public static Task<string> ReadResponseBodyAsync(HttpContext context)
     {
         return ReadAndRewindAsync(context.Response.Body);
     }

@@ -16,7 +16,7 @@ public class CustomProxyConfigProvider : IYarpConfigProvider, IProxyConfigProvid
     private sealed class CustomMemoryConfig : IProxyConfig
     {
 
-        private static readonly ILogger __logger = new Logger(typeof(CustomMemoryConfig));
+        private static readonly ILogger _logger = new Logger(typeof(CustomMemoryConfig));
 
         public IReadOnlyList<RouteConfig> Routes { get; }
         public IReadOnlyList<ClusterConfig> Clusters { get; }
@@ -42,11 +42,11 @@ public class CustomProxyConfigProvider : IYarpConfigProvider, IProxyConfigProvid
                 _cts = new CancellationTokenSource();
                 ChangeToken = new CancellationChangeToken(_cts.Token);
                 oldCts.Cancel();
-                __logger.Info("Informing Yarp about Route and Cluster configuration change");
+                _logger.Info("Informing Yarp about Route and Cluster configuration change");
             }
             catch (Exception e)
             {
-                __logger.Error("Error in signaling configuration change", e);
+                _logger.Error("Error in signaling configuration change", e);
             }
         }
     }

@@ -74,22 +74,21 @@ namespace CalneVia.Infrastructure.YarpIntegration
                 _logger.Info("Processing aggregation", new Dictionary<string, string>()
                 {{method, path}});
 
-                /* 1. Resolve ServiceKey from HttpContext
-                 * - Required for accessing the correct ServiceModel and cluster mappings
-                 * Initialization */
+                /* Resolve ServiceKey from HttpContext
+                 * - Required for accessing the correct ServiceModel and cluster mappings */
                 if (!context.Items.TryGetValue("ServiceKey", out var keyObj) || keyObj is not string key)
                     throw new UnauthorizedAccessException("Service key not found.");
 
-                // 2. Resolve aggregation configuration
+                // Resolve aggregation configuration
                 if (!_serviceModels.TryGetValue(key, out var serviceModel)) throw new KeyNotFoundException("Aggregation config not found.");
 
-                // 3. Route resolution -> Find matching route/config for pipeline
+                // Route resolution -> Find matching route/config for pipeline
                 var routeConfig = ProxyForwardHelper.GetRouteConfigForRequest(serviceModel, method, path);
                 // From here on routeConfig is non-null.
                 if (routeConfig == null) 
                     throw new InvalidOperationException($"No route found for {method} {path}");
 
-                // 4. Passthrough shortcut: if any/route-level handler=passthrough, forward directly to backend without aggregation/DAG processing.
+                // Passthrough shortcut: if any/route-level handler=passthrough, forward directly to backend without aggregation/DAG processing.
                 var passthroughForward = routeConfig.forward
                     .SelectMany(f => f)
                     .FirstOrDefault(kv =>
@@ -110,7 +109,7 @@ namespace CalneVia.Infrastructure.YarpIntegration
                     return;
                 }
 
-                // 4.1 Read and optionally transform original inbound request body for aggregation flow.
+                // Read and optionally transform original inbound request body for aggregation flow.
                 var originalBody = await HttpBodyUtils.ReadRequestBodyAsync(context);
                 // Without mapping.request the raw inbound body is what every step receives.
                 var requestBody = originalBody;
@@ -123,7 +122,7 @@ namespace CalneVia.Infrastructure.YarpIntegration
                     requestBody = JsonataTransformationHelper.TransformJsonOrThrow(requestJson, routeConfig.mapping.request);
                 }
 
-                // 5. Creating the DAG (Directed Acyclic Graph) Workflow
+                // Creating the DAG (Directed Acyclic Graph) Workflow
                 var results = new Dictionary<string, StepResult>();
                 // The proxy config is read once, so all steps of this request see the same
                 // snapshot.
@@ -163,12 +162,12 @@ namespace CalneVia.Infrastructure.YarpIntegration
                     }
                 }
 
-                // 6. Execute DAG pipeline by dependency order + parallel branches.
+                // Execute DAG pipeline by dependency order + parallel branches.
                 var dag = new DagExecutor(nodes);
                 await dag.ExecuteAsync();
 
-                // 7. Final response aggregation: choose status, prepare headers, and transform output per routeConfig.
-                var finalStatusCode = 200;;
+                // Final response aggregation: choose status, prepare headers, and transform output per routeConfig.
+                var finalStatusCode = 200;
                 if (results.Count > 0)
                 {
                     // The first result whose status is not exactly 200 sets the reply status, so a
@@ -225,7 +224,7 @@ namespace CalneVia.Infrastructure.YarpIntegration
                 cachedItemKeyValues);
 
             // Transform path if defined in route mapping config
-            var transformedPath = await ForwardPathTransformer.TransformForwradPath(originalContext, forwardEntry, routeConfig, requestContext);
+            var transformedPath = await ForwardPathTransformer.TransformForwardPath(originalContext, forwardEntry, routeConfig, requestContext);
 
             // Keep the transformed path for forwarding transport; YARP default transformer uses originalContext path/query.
             var transformedRequestData = await RequestTransformationHelper.TransformAsync(
@@ -335,22 +334,21 @@ namespace CalneVia.Infrastructure.YarpIntegration
 
             // The service key must contain at least one '.', e.g. "orders.v1". "orders" throws.
             // This check sits outside the try, so it is not logged by the catch below.
-            if (serviceKey.Split('.').Length < 2) throw new System.ArgumentException($"Invalid service key format {serviceKey}");
+            if (serviceKey.Split('.').Length < 2) throw new ArgumentException($"Invalid service key format {serviceKey}");
             try
             {
-                // Initializing variables
                 foreach (var forward in forwards!)
                 {
                     var forwardConfig = forward.Value;
                     var path = originalContext.Request.PathBase + originalContext.Request.Path;
-                    var orginalMethod = originalContext.Request.Method;
+                    var originalMethod = originalContext.Request.Method;
 
                     // The cache snapshot is re-read for every forward so that entries stored by
                     // earlier steps are visible to later ones.
                     var cachedItemKeyValues = _cacheService.GetAllKeyValuePairs();
                     string processedDependingRequests;
                     lock (results) lock (requestIdToHashKey)
-                        processedDependingRequests = StepExecutionHelper.PrepareDepencies(
+                        processedDependingRequests = StepExecutionHelper.PrepareDependencies(
                             forwardConfig,
                             results,
                             cachedItemKeyValues,
@@ -374,11 +372,11 @@ namespace CalneVia.Infrastructure.YarpIntegration
                     if (!shouldExecute) continue;
 
                     // Transform path if defined in route mapping config
-                    string transformedPath = await ForwardPathTransformer.TransformForwradPath(originalContext, forward, routeConfig, requestTransformContext);
+                    string transformedPath = await ForwardPathTransformer.TransformForwardPath(originalContext, forward, routeConfig, requestTransformContext);
 
                     // Transform request body if defined in route mapping config
                     var transformedRequestData =
-                        await RequestTransformationHelper.TransformAsync(orginalMethod, forwardConfig, requestTransformContext, transformedPath);
+                        await RequestTransformationHelper.TransformAsync(originalMethod, forwardConfig, requestTransformContext, transformedPath);
 
                     // If cache exists for current request, skip executing and get from cache
                     var handleCache = await ForwardCacheManager.TryHandleCacheForForwardStep(forwardConfig, results,
@@ -439,7 +437,7 @@ namespace CalneVia.Infrastructure.YarpIntegration
                         requestIdToHashKey
                     );
 
-                    // 8. Executing the step with the correct ActivityTimeout (configured or derived)
+                    // Executing the step with the correct ActivityTimeout (configured or derived)
                     destination.ConcurrentRequestCount++;
                     // Same pairing as the increment above: the finally block restores the counter
                     // whether the send succeeds or throws.

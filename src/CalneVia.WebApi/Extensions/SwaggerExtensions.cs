@@ -2,7 +2,9 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OpenApi.Models;
 using Swashbuckle.AspNetCore.SwaggerGen;
+using CalneVia.Application;
 using CalneVia.Application.Interfaces;
+using CalneVia.Contracts.Models;
 
 namespace CalneVia.WebApi.Extensions;
 
@@ -59,9 +61,9 @@ public static class SwaggerExtensions
 
         app.UseSwaggerUI(c =>
         {
-            c.SwaggerEndpoint($"{appConfig.GetBasePath().TrimEnd('/')}/swagger/v1/swagger.json", $"CalneVia");
+            c.SwaggerEndpoint($"{appConfig.GetBasePath().TrimEnd('/')}/swagger/v1/swagger.json", AppConstants.ServiceName);
             // This path is relative to the working directory and throws if the folder is absent.
-            var jsonFiles = Directory.GetFiles("./config/solution/api-docs").Select(file => Path.GetFileNameWithoutExtension(file)).ToList();
+            var jsonFiles = Directory.GetFiles(Constants.ApiDocsPath).Select(file => Path.GetFileNameWithoutExtension(file)).ToList();
 
             foreach (var jsonFile in jsonFiles)
             {

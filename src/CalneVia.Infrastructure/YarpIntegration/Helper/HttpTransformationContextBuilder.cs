@@ -45,19 +45,19 @@ public static class HttpTransformationContextBuilder
     /// This includes the response body, headers, and cache keys.
     /// </summary>
     /// <param name="httpResponse">The HTTP response message from the proxied service.</param>
-    /// <param name="_cacheService">The cache service for retrieving cached data.</param>
+    /// <param name="cacheService">The cache service for retrieving cached data.</param>
     /// <returns>A JSON string representing the response details.</returns>
-    public static async Task<string> GetResponsetDetailJsonString(HttpResponseMessage httpResponse,
-        ICacheService _cacheService)
+    public static async Task<string> GetResponseDetailJsonString(HttpResponseMessage httpResponse,
+        ICacheService cacheService)
     {
         // Every cached key/value pair is embedded in each response context, so JSONata expressions
         // can read cache entries.
-        var CacheKeys = _cacheService.GetAllKeyValuePairs();
+        var cacheKeys = cacheService.GetAllKeyValuePairs();
         if (httpResponse == null)
             throw new ArgumentNullException(nameof(httpResponse),
                 "The HTTP Response cannot be null Proxied Destination returned null response.");
 
-        // 1. Parse Headers
+        // Parse Headers
         var headersDict = new Dictionary<string, object>();
         foreach (var header in httpResponse.Headers)
         {
@@ -67,8 +67,8 @@ public static class HttpTransformationContextBuilder
             headersDict[header.Key] = values.Length == 1 ? values[0] : values;
         }
 
-        // 2.Parse Response Body
-        JsonNode requestBody = new JsonObject();
+        // Parse Response Body
+        JsonNode responseBody = new JsonObject();
 
         // Only content headers are checked here; content headers such as Content-Type are not
         // copied into headersDict, which holds only response headers.
@@ -82,7 +82,7 @@ public static class HttpTransformationContextBuilder
                     var content = await httpResponse.Content.ReadAsStringAsync();
                     // Whitespace-only content keeps the empty object; a JSON "null" body gives
                     // null, replaced by an empty object when the final object is built.
-                    if (!string.IsNullOrWhiteSpace(content)) requestBody = JsonNode.Parse(content);
+                    if (!string.IsNullOrWhiteSpace(content)) responseBody = JsonNode.Parse(content);
                 }
                 catch (Exception ex)
                 {
@@ -92,15 +92,15 @@ public static class HttpTransformationContextBuilder
                 }
         }
         
-        // 3 Parse Cache Keys
-        var cacheKeysNode = HttpRequestJsonBuilder.ParseCacheKeys(CacheKeys);
+        // Parse Cache Keys
+        var cacheKeysNode = HttpRequestJsonBuilder.ParseCacheKeys(cacheKeys);
 
 
 
-        // 4. Final JSON: Merge all nodes
+        // Final JSON: Merge all nodes
         var contextObject = new JsonObject
         {
-            ["responseBody"] = requestBody ?? new JsonObject(),
+            ["responseBody"] = responseBody ?? new JsonObject(),
             ["headers"] = JsonSerializer.SerializeToNode(headersDict) ?? new JsonObject(),
             ["cacheKeys"] = cacheKeysNode
         };

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CalneVia.Application;
 using CalneVia.Application.Models;
 using Drarano.Core.Logger;
 using Drarano.Core.Interfaces;
@@ -15,13 +16,13 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
         /// </summary>
         public static Dictionary<string, ServiceModel> LoadServiceModels()
         {
-            if (!JsonSchemaValidator.ValidateServiceConfigurations("./config/solution/services", "./configschema.json"))
+            if (!JsonSchemaValidator.ValidateServiceConfigurations(Constants.ServicePath, Constants.SchemaPath))
             {
                 Console.WriteLine("Service configuration validation failed. Shutting down.");
                 Environment.Exit(1); // Stop the app
             }
             Console.WriteLine("Service configuration validated.");
-            const string folder = "./config/solution/services"; // Path to your JSON directory
+            const string folder = Constants.ServicePath; // Path to your JSON directory
             var services = new Dictionary<string, ServiceModel>(); // Final output collection
 
             //if folder does not exist, return empty collection

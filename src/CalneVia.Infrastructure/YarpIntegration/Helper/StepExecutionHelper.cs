@@ -25,7 +25,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
         /// <param name="availableCacheKeys">The cached data keyed by hash key.</param>
         /// <param name="requestIdToHashKey">The lookup from request id to cache hash key.</param>
         /// <returns>A JSON string with dependency IDs mapped to their corresponding response bodies.</returns>
-        public static string PrepareDepencies(Forward forward, Dictionary<string, StepResult> results, Dictionary<string, object> availableCacheKeys,
+        public static string PrepareDependencies(Forward forward, Dictionary<string, StepResult> results, Dictionary<string, object> availableCacheKeys,
                                                                 Dictionary<string, string> requestIdToHashKey)
         {
 
@@ -39,10 +39,10 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                 {
                     string? cachedHashKey = null;
 
-                    // Step 1: Try to get the hash key for the requestId
+                    // Try to get the hash key for the requestId
                     bool hasRequestIdInCacheKey = requestIdToHashKey.TryGetValue(requestIdForDepends, out cachedHashKey);
 
-                    // Step 2: Try to get cached data if hash key exists
+                    // Try to get cached data if hash key exists
                     bool hasDataInCache = hasRequestIdInCacheKey &&
                         availableCacheKeys.TryGetValue(cachedHashKey!, out var cachedData);
 
@@ -53,7 +53,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                     }
                     else
                     {
-                        // Step 3: Fallback to step results if no cache
+                        // Fallback to step results if no cache
                         bool hasStepResult = results.TryGetValue(requestIdForDepends, out var stepResult);
 
                         if (hasStepResult && stepResult?.Result != null)
@@ -198,16 +198,16 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
 
         public static string GetStepResponseCode(HttpContext stepContext, Forward forward)
         {
-            // Step 0 – Base status code from response
+            // Base status code from response
             var baseResponseCode = stepContext.Response.StatusCode;
 
-            // Step 1 – Read full response body
+            // Read full response body
             string body;
             try
             {
                 // The body is read synchronously by blocking on the async read, so this method
                 // ties up the calling thread until the whole body is read.
-                body = HttpBodyUtils.ReadResponsetBodyAsync(stepContext).GetAwaiter().GetResult();
+                body = HttpBodyUtils.ReadResponseBodyAsync(stepContext).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -215,14 +215,14 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                 return baseResponseCode.ToString();
             }
 
-            // Step 2 – Skip mapping if mapping is empty or body is empty
+            // Skip mapping if mapping is empty or body is empty
             if (string.IsNullOrWhiteSpace(forward.mapping?.responseCode) || string.IsNullOrEmpty(body))
             {
                 _logger.Info($"{forward.requestId} returned status code {baseResponseCode} Description: {forward.description}");
                 return baseResponseCode.ToString();
             }
 
-            // Step 3 – Evaluate JSONata mapping
+            // Evaluate JSONata mapping
             try
             {
                 // A body that is not valid JSON throws here and falls back to the base status

@@ -26,7 +26,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
             "PowerOfTwoChoices"
         };
 
-        private IConfiguration ep;
+        private IConfiguration _configuration;
         private readonly Drarano.Core.Interfaces.ILogger _logger;
         private readonly int ActivityTimeout;
 
@@ -34,11 +34,11 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
 
         public YarpClusterConfigLoader(Drarano.Core.Interfaces.ILogger logger, IConfiguration configuration)
         {
-            ep = configuration;
+            _configuration = configuration;
             _logger = logger.GetInstance(typeof(YarpClusterConfigLoader));
             // The value is in milliseconds. It falls back to 15000 when the setting is missing or
             // is not an integer, and it is applied to every cluster as the activity timeout.
-            ActivityTimeout = int.TryParse(ep.GetSection("AppSettings")?["ProxyRequestTimeout"], out int value) ? value : 15000;
+            ActivityTimeout = int.TryParse(_configuration.GetSection("AppSettings")?["ProxyRequestTimeout"], out int value) ? value : 15000;
         }
 
         public static IReadOnlyList<ClusterVersionMapping> ClusterMappings => _clusterMappings;
@@ -54,7 +54,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
             _logger.Info("Starting to generate cluster configurations.");
 
             var clusters = new List<ClusterConfig>();
-            var loadBalancingPolicy = GetLoadBalancingPolicy(ep);
+            var loadBalancingPolicy = GetLoadBalancingPolicy(_configuration);
 
             try
             {
@@ -62,24 +62,23 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                 // and the rows are grouped without MinProductVersion. One group therefore holds
                 // every minimum version configured for the same type, subtype, protocol and
                 // condition field. A blank subtype becomes "default".
-                var subtypesAndMinServiceVersion = configProvider.ServiceModels.SelectMany(serviceModel => serviceModel.Value.routes,
-                                        (serviceModel, route) => new { serviceModel, route })
-                                .SelectMany(c => (c.route.forward ?? Enumerable.Empty<Dictionary<string, Forward>>()),
-                                        (c, forward) => new { c, forward })
-                                .SelectMany(c => c.forward, (c, kv) => new { c, kv })
-                                .Select(c => new { c, condition = c.kv.Value.forward?.condition ?? string.Empty })
-                                .Select(c => new { c, conditionFieldName = ParseConditionFieldName(c.condition) })
-                                .Select(c => new AvailableRoutes
-                                {
-                                    MinProductVersion = c.c.c.kv.Value.minServiceVersion,
-                                    ServiceType = c.c.c.kv.Key,
-                                    ServiceSubType = !string.IsNullOrWhiteSpace(c.c.c.kv.Value.serviceSubtype)
-                                                                             ? c.c.c.kv.Value.serviceSubtype
+                var subtypesAndMinServiceVersion = (from serviceModel in configProvider.ServiceModels
+                                                    from route in serviceModel.Value.routes
+                                                    from forward in route.forward ?? Enumerable.Empty<Dictionary<string, Forward>>()
+                                                    from kv in forward
+                                                    let condition = kv.Value.forward?.condition ?? string.Empty
+                                                    let conditionFieldName = ParseConditionFieldName(condition)
+                                                    select new AvailableRoutes
+                                                    {
+                                                        MinProductVersion = kv.Value.minServiceVersion,
+                                                        ServiceType = kv.Key,
+                                                        ServiceSubType = !string.IsNullOrWhiteSpace(kv.Value.serviceSubtype)
+                                                                             ? kv.Value.serviceSubtype
                                                                              : "default",
-                                    Protocol = c.c.c.kv.Value.forward?.protocol ?? string.Empty,
-                                    ConditionFieldName = c.conditionFieldName,
-                                    Condition = c.c.condition,
-                                })
+                                                        Protocol = kv.Value.forward?.protocol ?? string.Empty,
+                                                        ConditionFieldName = conditionFieldName,
+                                                        Condition = condition,
+                                                    })
                               .ToList()
                               .GroupBy(x => new { x.ServiceType, x.ServiceSubType, x.Protocol, x.ConditionFieldName });
 
@@ -165,10 +164,9 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                             // so an empty value does not take the ID of the unconditioned cluster.
                             if (!string.IsNullOrWhiteSpace(conditionFieldName))
                             {
-                                string sanitizedConditionValue = group.ConditionValue;
                                 clusterId = string.IsNullOrWhiteSpace(protocol)
-                                    ? $"{serviceType}_{serviceSubType}_{sanitizedConditionValue}_{key.MinProductVersion}"
-                                    : $"{serviceType}_{serviceSubType}_{protocol}_{sanitizedConditionValue}_{key.MinProductVersion}";
+                                    ? $"{serviceType}_{serviceSubType}_{group.ConditionValue}_{key.MinProductVersion}"
+                                    : $"{serviceType}_{serviceSubType}_{protocol}_{group.ConditionValue}_{key.MinProductVersion}";
                             }
                             else
                             {
@@ -240,7 +238,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
 
         private static List<ClusterAddress> GetClusterAddresses(List<AddressModel> serviceInstances, string protocol)
         {
-            List<ClusterAddress> source = new List<ClusterAddress>();
+            List<ClusterAddress> clusterAddresses = new List<ClusterAddress>();
             string protocolKey = string.IsNullOrWhiteSpace(protocol) ? null : protocol.Trim();
             foreach (AddressModel serviceInstance in serviceInstances)
             {
@@ -264,7 +262,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
 
 
                     // add to the list
-                    source.Add(new ClusterAddress
+                    clusterAddresses.Add(new ClusterAddress
                     {
                         Version = version,
                         Address = address.Value
@@ -272,7 +270,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
                 }
             }
 
-            return source;
+            return clusterAddresses;
         }
 
 
@@ -285,7 +283,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
             var configuredPolicy = configuration.GetSection("AppSettings")?["LoadBalancingPolicy"];
 
             // Validate the policy from the configuration file
-            if (string.IsNullOrEmpty(configuredPolicy) || !ValidateLoadBalancingPlocy(configuredPolicy))
+            if (string.IsNullOrEmpty(configuredPolicy) || !ValidateLoadBalancingPolicy(configuredPolicy))
             {
                 return defaultPolicy;
             }
@@ -293,7 +291,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
             return configuredPolicy;
         }
 
-        private static bool ValidateLoadBalancingPlocy(string chosenLoadBalancingPolicy)
+        private static bool ValidateLoadBalancingPolicy(string chosenLoadBalancingPolicy)
         {
             if (string.IsNullOrEmpty(chosenLoadBalancingPolicy))
             {

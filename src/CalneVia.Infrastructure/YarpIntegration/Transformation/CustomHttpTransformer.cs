@@ -122,7 +122,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
 
             _logger.Info($"Transformation block found for method: {_method}. Applying transformations requestId:{_forward.requestId}.");
 
-            var transformationStepContext = await HttpTransformationContextBuilder.GetResponsetDetailJsonString(proxyResponse, _cacheService);
+            var transformationStepContext = await HttpTransformationContextBuilder.GetResponseDetailJsonString(proxyResponse, _cacheService);
 
             // The hash key is recorded only when the cache write reports success.
             if (await ForwardCacheManager.SetForwardCacheWithHash(_cacheService, transformationStepContext, _forward, _transformed.HashKey))
@@ -133,9 +133,9 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
 
             // Built again after the cache write instead of reusing the first context; both
             // mappings below read this second build.
-            var responseTransformationContextWithCache = await HttpTransformationContextBuilder.GetResponsetDetailJsonString(proxyResponse, _cacheService);
+            var responseTransformationContextWithCache = await HttpTransformationContextBuilder.GetResponseDetailJsonString(proxyResponse, _cacheService);
 
-            // ✅ Await all transformations
+            // Await all transformations
             await CustomResponseTransform.ApplyResponseHeaderTransformation(_forward, proxyResponse, responseTransformationContextWithCache);
 
             _logger.Info($"HeaderTransformation Applied for requestId{_forward.requestId}, Added HeaderCount: {_forward?.forward?.headers?.Count}");

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using CalneVia.Contracts.Models;
 using CalneVia.Infrastructure.Utility;
 using Drarano.Core.Interfaces;
 using Drarano.Core.Logger;
@@ -23,8 +24,8 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
             // branch below.
             string? contentType = request.Content?.Headers?.ContentType?.MediaType;
 
-            request.Headers.TryAddWithoutValidation("X-Correlation-ID", ContextManager.Get<string>("CorrelationId"));
-            request.Headers.TryAddWithoutValidation("X-InvokedBy", "CalneVia");
+            request.Headers.TryAddWithoutValidation(AppConstants.CorrelationHeaderKey, ContextManager.Get<string>(AppConstants.CorrelationLoggerKey));
+            request.Headers.TryAddWithoutValidation(AppConstants.InvokedByHeaderKey, AppConstants.ServiceName);
 
             // Add validates the value and can throw, unlike the TryAdd calls above.
             request.Headers.Add("X-Forwarded-Host", stepContext.Request.Host.ToString());

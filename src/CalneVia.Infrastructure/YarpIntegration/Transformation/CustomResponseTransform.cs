@@ -23,7 +23,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
         /// </summary>
         public static async Task ApplyResponseHeaderTransformation(
                     Forward forward,
-                    HttpResponseMessage context,
+                    HttpResponseMessage proxyResponse,
                     string responseTransformationContext)
         {
             var mapping = forward.mapping;
@@ -40,7 +40,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
                 var headers = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
                 foreach (var header in headers)
                 {
-                    context.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                    proxyResponse.Headers.TryAddWithoutValidation(header.Key, header.Value);
                     _logger.Info($"Header transformed: {header.Key} = {header.Value} for requestId{forward.requestId}");
                 }
             }
@@ -48,7 +48,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
             {
                 // Any parse or add failure is logged with the requestId and rethrown, aborting the
                 // response.
-                _logger.Error($"Error while apllying header transformation for requestId {forward.requestId}" +
+                _logger.Error($"Error while applying header transformation for requestId {forward.requestId}" +
                     $"{ex}");
                 throw;
             }
@@ -60,15 +60,15 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
         /// </summary>
         public static async Task ApplyResponseBodyTransformation(
             Forward forward,
-            HttpResponseMessage context,
+            HttpResponseMessage proxyResponse,
             string responseTransformationContext,
             string hashKey)
         {
             var mapping = forward.mapping;
 
-            if (context == null) return;
+            if (proxyResponse == null) return;
 
-            var originalContent = context.Content;
+            var originalContent = proxyResponse.Content;
 
             try
             {
@@ -115,7 +115,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
 
                 // Swapping Content drops the backend's content headers; the header mapping above
                 // touched only response headers.
-                context.Content = newContent;
+                proxyResponse.Content = newContent;
 
                 _logger.Info($"Response transformation applied using {(mapper is not null ? "plugin" : "JSONata")} for requestId:{forward.requestId}.");
             }

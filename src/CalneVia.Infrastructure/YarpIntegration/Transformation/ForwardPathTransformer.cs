@@ -20,7 +20,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
         /// Transforms forward path by resolving JSONata expressions and catch-all wildcard
         /// in one pass. Only generates final request URI — prefix logic handled by MakeDestinationAddress.
         /// </summary>
-        public static async Task<string> TransformForwradPath(HttpContext originalContext,
+        public static async Task<string> TransformForwardPath(HttpContext originalContext,
        KeyValuePair<string, Forward> forward, Route routeConfig, string requestTransformContext)
         {
             try
@@ -30,7 +30,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
                 string rawPath = forward.Value.forward.path;
                 string routePattern = routeConfig.request.path;
 
-                // ✅ Step 1: Resolve catch-all if exists
+                // Resolve catch-all if exists
                 if (routePattern.Contains("{**catch-all}"))
                 {
                     // Matched against PathBase, Path and query string together.
@@ -67,7 +67,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
                 // /a//b becomes /a/b.
                 path = Regex.Replace(path, @"(?<!:)//+", "/");
 
-                // ✅ Step 3: Clean trailing query params (defensive cleanup)
+                // Clean trailing query params (defensive cleanup)
                 var parts = path.Split('?', 2);
                 // Drops pairs without '=' or with an empty, "undefined" or "null" value, e.g.
                 // ?a=1&b=&c=null&d becomes ?a=1. The '?' goes too if nothing remains.
@@ -98,7 +98,7 @@ namespace CalneVia.Infrastructure.YarpIntegration.Transformation
 
             catch (Exception ex)
             {
-                _logger.Error("Error in TransformForwradPath", ex);
+                _logger.Error("Error in TransformForwardPath", ex);
                 // Any failure returns the configured path untransformed, so its placeholders are
                 // forwarded as written.
                 return forward.Value.forward.path;

@@ -19,13 +19,13 @@ public static class RequestTransformationHelper
     ///     Applies header, body, and form transformations (if defined in mapping) using the provided context JSON, and
     ///     generates a cache key hash.
     /// </summary>
-    /// <param name="orginalMethod">The original HTTP method of the incoming request (e.g., "GET", "POST").</param>
+    /// <param name="originalMethod">The original HTTP method of the incoming request (e.g., "GET", "POST").</param>
     /// <param name="forward">
     ///     The forwarding configuration containing mapping rules and the original request path/method
     ///     template.
     /// </param>
     /// <param name="transformationContext">The JSON string representing the request context used for JSONata transformations.</param>
-    /// <param name="TransformedPath">
+    /// <param name="transformedPath">
     ///     The path (after any template substitution) that will be used for cache key generation and
     ///     request hashing.
     /// </param>
@@ -34,10 +34,10 @@ public static class RequestTransformationHelper
     ///     generated hash key.
     /// </returns>
     public static async Task<TransformedRequestData> TransformAsync(
-        string orginalMethod,
+        string originalMethod,
         Forward forward,
         string transformationContext,
-        string TransformedPath)
+        string transformedPath)
     {
         var transformed = new TransformedRequestData();
 
@@ -46,23 +46,22 @@ public static class RequestTransformationHelper
         // same name overwrites the earlier one.
         foreach (var kv in transformedHeaders) transformed.Headers[kv.Key] = string.Join(",", kv.Value);
 
-        var TransformedRequestBody = await GetTransformedRequestBodyAsync(forward, transformationContext);
+        var transformedRequestBody = await GetTransformedRequestBodyAsync(forward, transformationContext);
 
-        var Form = await GetTransformedFormAsync(forward, transformationContext);
-        transformed.FormFields = Form;
+        transformed.FormFields = await GetTransformedFormAsync(forward, transformationContext);
 
 
         // A null body leaves Body at its default null; an empty string from a missing mapping is
         // still assigned and hashed.
-        if (TransformedRequestBody != null) transformed.Body = TransformedRequestBody;
+        if (transformedRequestBody != null) transformed.Body = transformedRequestBody;
         // The configured forward method wins over the incoming one, so the cache key reflects the
         // method actually sent downstream.
-        var method = forward.forward.method ?? orginalMethod;
+        var method = forward.forward.method ?? originalMethod;
         // The key is built from the transformed body and headers, so two different client requests
         // that map to the same outgoing request share one key.
         transformed.HashKey =
-            CacheKeyGenerator.GenerateKey(method, TransformedPath, transformed.Body,
-                transformed.Headers); // here hash is genrated for the transformed body and headers not for the original request body and headers  
+            CacheKeyGenerator.GenerateKey(method, transformedPath, transformed.Body,
+                transformed.Headers); // here hash is generated for the transformed body and headers not for the original request body and headers  
 
         return transformed;
     }
