@@ -299,20 +299,20 @@ namespace CalleTo.AddressManager
 
                 // The cached dictionary from the singleton is used first; the registry is queried
                 // only when no cache exists yet.
-                var AdressListInMemory = SyncAddressManagerSingleton.GetCurrentAddresseslist();
+                var addressListInMemory = SyncAddressManagerSingleton.GetCurrentAddresseslist();
 
-                if (AdressListInMemory == null)
+                if (addressListInMemory == null)
                 {
                     _log.Info("GetAddressList is null");
                     // This result is returned to the caller but is not written back into the
                     // singleton cache, so the next call still sees null and queries again.
-                    AdressListInMemory = await CallServiceRegistryApi().ConfigureAwait(false);
-                    _log.Info($"GetAddressList count {AdressListInMemory?.Count}");
+                    addressListInMemory = await CallServiceRegistryApi().ConfigureAwait(false);
+                    _log.Info($"GetAddressList count {addressListInMemory?.Count}");
                 }
                 else
-                    _log.Info($"GetAddressListCount {AdressListInMemory.Count}");
+                    _log.Info($"GetAddressListCount {addressListInMemory.Count}");
 
-                return AdressListInMemory;
+                return addressListInMemory;
             }
             catch (Exception ex)
             {
@@ -383,19 +383,19 @@ namespace CalleTo.AddressManager
             try
             {
                 _log.Info("GetAddressListValueTask start");
-                var AdressListInMemory = SyncAddressManagerSingleton.GetCurrentAddresseslist();
+                var addressListInMemory = SyncAddressManagerSingleton.GetCurrentAddresseslist();
 
-                if (AdressListInMemory == null)
+                if (addressListInMemory == null)
                 {
                     _log.Info("GetAddressListValueTask- GetAddressListCount is null");
-                    AdressListInMemory = await CallServiceRegistryApi().ConfigureAwait(false);
-                    _log.Info($"GetAddressListValueTask- GetAddressListCount {AdressListInMemory?.Count}");
+                    addressListInMemory = await CallServiceRegistryApi().ConfigureAwait(false);
+                    _log.Info($"GetAddressListValueTask- GetAddressListCount {addressListInMemory?.Count}");
                 }
 
-                _log.Info($"GetAddressListCount {AdressListInMemory?.Count}");
+                _log.Info($"GetAddressListCount {addressListInMemory?.Count}");
 
                 // Returns null when the cache is empty and every registry fails.
-                return AdressListInMemory;
+                return addressListInMemory;
             }
             catch (Exception ex)
             {
@@ -558,15 +558,15 @@ namespace CalleTo.AddressManager
                     // the key "DbHost". Values without the marker are left as they are.
                     if (!string.IsNullOrEmpty(item.Value) && item.Value.Contains("Template:GlobalRegistry."))
                     {
-                        var UpdatedItem = existingAddressListFromGlobalRegistry.Find(w => w.Key == item.Value.Replace("Template:GlobalRegistry.", ""));
+                        var updatedItem = existingAddressListFromGlobalRegistry.Find(w => w.Key == item.Value.Replace("Template:GlobalRegistry.", ""));
 
-                        if (UpdatedItem != null)
+                        if (updatedItem != null)
                         {
                             _log.Info("Incoming Address Item.Value Replaced" + item.Value);
                             // Modifies the caller's Address objects in place, and the same list is
                             // then returned in Addresses. A template with no matching key keeps
                             // its template text.
-                            item.Value = UpdatedItem.Value;
+                            item.Value = updatedItem.Value;
                         }
 
                     }

@@ -41,15 +41,15 @@ namespace CalleTo.Helper
         {
             // The machine-level value is read first; the process-level value is used only when
             // that is null or whitespace.
-            var Value = Environment.GetEnvironmentVariable(Variable, EnvironmentVariableTarget.Machine);
-            _log.Info("GetEnvironmentVariable " + Variable + " by EnvironmentVariableTarget.Machine " + Value);
+            var value = Environment.GetEnvironmentVariable(Variable, EnvironmentVariableTarget.Machine);
+            _log.Info("GetEnvironmentVariable " + Variable + " by EnvironmentVariableTarget.Machine " + value);
 
-            if (string.IsNullOrWhiteSpace(Value))
+            if (string.IsNullOrWhiteSpace(value))
             {
                 _log.Info("Variable value is null, trying to GetEnvironmentVariable " + Variable + " by EnvironmentVariableTarget.Process");
-                Value = Environment.GetEnvironmentVariable(Variable);
+                value = Environment.GetEnvironmentVariable(Variable);
             }
-            return Value;
+            return value;
         }
 
 

@@ -12,8 +12,8 @@ namespace CalneVia.Infrastructure.Exceptions
         /// The message carries the request id and the whole inner exception text, but the exception
         /// is not set as InnerException.
         /// </summary>
-        public ForwardFailedException(string reqestId,Exception forwardException)
-                 : base($"Forwarding failed for requestId :{reqestId} {forwardException}")
+        public ForwardFailedException(string requestId,Exception forwardException)
+                 : base($"Forwarding failed for requestId :{requestId} {forwardException}")
         {
         }
     }
