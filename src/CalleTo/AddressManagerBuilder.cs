@@ -369,7 +369,7 @@ namespace CalleTo
             try
             {
 
-                var (result, _httpClient) = await HealthCheckServiceRegistryUrl("PublishAddress").ConfigureAwait(false);
+                var (result, registryClient) = await HealthCheckServiceRegistryUrl("PublishAddress").ConfigureAwait(false);
                 if (!result)
                 {
                     _log.Warn("Publish Failed after retry");
@@ -403,7 +403,7 @@ namespace CalleTo
                 }
 
                 _log.Info("PostAsJsonAsync called with publishRelativeUrl " + publishRelativeUrl);
-                using (HttpResponseMessage response = await _httpClient.PostAsJsonAsync(publishRelativeUrl, serviceAddressDataModels).ConfigureAwait(false))
+                using (HttpResponseMessage response = await registryClient.PostAsJsonAsync(publishRelativeUrl, serviceAddressDataModels).ConfigureAwait(false))
                 {
                     response.EnsureSuccessStatusCode();
                     var parsedResponse = await response.Content.ReadAsAsync<BaseResponse>().ConfigureAwait(false);
@@ -445,7 +445,7 @@ namespace CalleTo
                     CurrentPublishedAddress.Add(addressModel);
                     return new BaseResponse() { StatusCode = 1, StatusMessage = "Added in CurrentPublishedAddress" };
                 }
-                var (result, _httpClient) = await HealthCheckServiceRegistryUrl("PublishAddress").ConfigureAwait(false);
+                var (result, registryClient) = await HealthCheckServiceRegistryUrl("PublishAddress").ConfigureAwait(false);
                 if (!result)
                 {
                     _log.Warn("Publish Failed after retry");
@@ -472,7 +472,7 @@ namespace CalleTo
                     RouteMap = addressModel.RouteMap
                 };
                 _log.Info("Calling PostAsJsonAsync with " + publishRelativeUrl);
-                using (HttpResponseMessage response = await _httpClient.PostAsJsonAsync(publishRelativeUrl, serviceAddressDataModel).ConfigureAwait(false))
+                using (HttpResponseMessage response = await registryClient.PostAsJsonAsync(publishRelativeUrl, serviceAddressDataModel).ConfigureAwait(false))
                 {
                     response.EnsureSuccessStatusCode();
                     var parsedResponse = await response.Content.ReadAsAsync<BaseResponse>().ConfigureAwait(false);
@@ -534,13 +534,13 @@ namespace CalleTo
                     _log.Warn("Removing address from local is denied");
                     return new BaseResponse() { StatusCode = 2, StatusMessage = "Removing address from local is denied" };
                 }
-                var (result, _httpClient) = await HealthCheckServiceRegistryUrl("RemoveAddress").ConfigureAwait(false);
+                var (result, registryClient) = await HealthCheckServiceRegistryUrl("RemoveAddress").ConfigureAwait(false);
                 if (!result)
                 {
                     _log.Warn("RemoveAddress Failed after retry");
                     return new BaseResponse() { StatusCode = 0, StatusMessage = "RemoveAddress failed after retry" };
                 }
-                using (HttpResponseMessage response = await _httpClient.DeleteAsync(new Uri("/api/v1/serviceregistry/remove/" + serviceType + "/" + uniquekey, UriKind.Relative)).ConfigureAwait(false))
+                using (HttpResponseMessage response = await registryClient.DeleteAsync(new Uri("/api/v1/serviceregistry/remove/" + serviceType + "/" + uniquekey, UriKind.Relative)).ConfigureAwait(false))
                 {
                     response.EnsureSuccessStatusCode();
                     var parsedResponse = await response.Content.ReadAsAsync<BaseResponse>().ConfigureAwait(false);

@@ -32,23 +32,19 @@ namespace Drarano.Core.ConfigLoader.Model
         /// </summary>
         public override string ToString()
         {
-            string str;
             System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
             stringBuilder.Append("class RequestModel {\n");
             stringBuilder.Append("  ModuleName: ").Append(ModuleName).Append("\n");
             stringBuilder.Append("  InstanceId: ").Append(InstanceId).Append("\n");
             stringBuilder.Append("}\n");
-            str = stringBuilder.ToString();
-            return str;
+            return stringBuilder.ToString();
         }
 
         public string ToJson()
         {
-            string str;
             // Serializes through Newtonsoft, so the JsonProperty names apply, not the DataMember
             // ones.
-            str = Newtonsoft.Json.JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented);
-            return str;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented);
         }
     }
 }

@@ -269,14 +269,12 @@ namespace CalneVia.Infrastructure.YarpIntegration.Helper
 
         public static Route? GetRouteConfigForRequest(ServiceModel serviceModel, string IncomingMethod, string IncomingPath)
         {
-            var matched =
-                       serviceModel.routes
+            return serviceModel.routes
                            .OrderByDescending(r => r.request.path.Count(c => c == '/'))
                            .ThenBy(r => r.request.path.Contains("{**catch-all}") ? 1 : 0)
                            .FirstOrDefault(r =>
                                r.request.methods.Contains(IncomingMethod, StringComparer.OrdinalIgnoreCase) &&
                                IsMatch(r.request.path, IncomingPath));
-            return matched;
         }
         public static bool IsMatch(string template, string requestPath)
         {
